@@ -9,13 +9,9 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SyreMex.App.Licensing;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
-using SyreMex.App.Welcome;
-using SyreMex.Core.Content;
 using SyreMex.Core.Live;
-using SyreMex.Core.Paths;
 using Microsoft.Win32;
 
 namespace SyreMex.App;

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
-using SyreMex.Core.Assets;
 using SyreMex.Core.Live;
 using Microsoft.Web.WebView2.Core;
 

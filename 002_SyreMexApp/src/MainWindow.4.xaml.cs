@@ -17,7 +17,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
-using SyreMex.Core;
 using Color = System.Windows.Media.Color;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;

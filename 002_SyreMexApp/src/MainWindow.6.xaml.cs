@@ -1,6 +1,5 @@
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
-using PreviewModels = SyreMex.Core.Models;
 using Microsoft.Web.WebView2.Core;
 using System;
 using System.Collections.Generic;

@@ -2,12 +2,8 @@ using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
-using SyreMex.Core.Groups;
-using SyreMex.Core.Settings;
 using DrawingColor = System.Drawing.Color;
 using System.Windows.Threading;
-using SyreMex.Core.Database;
-using SyreMex.Core.Actions;
 
 namespace SyreMex.App;
 

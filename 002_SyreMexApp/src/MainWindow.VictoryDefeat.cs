@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using SyreMex.App.ViewModels;
 using SyreMex.App.Services;
-using SyreMex.Core.Services;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;

@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using SyreMex.App.Controls;
 using SyreMex.App.Services;
-using SyreMex.App.UserControls;
 
 
 namespace SyreMex.App;

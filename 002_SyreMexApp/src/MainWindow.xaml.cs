@@ -1,16 +1,6 @@
 using SyreMex.App.Services;
 using SyreMex.App.Services.Cloud;
-using SyreMex.App.Views;
-using SyreMex.Core.Configuration;
-using SyreMex.Core.Diagnostics;
-using SyreMex.Core.Domain;
-using SyreMex.Core.Integration;
 using SyreMex.Core.Live;
-using SyreMex.Core.Media;
-using SyreMex.Core.Networking;
-using SyreMex.Core.Profiles;
-using SyreMex.Core.Services;
-using SyreMex.Core.Users;
 using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 using System.IO.Compression;
@@ -20,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Threading.Channels;
-using CoreMediaAssetKind = SyreMex.App.Services.MediaAssetKind;
 
 namespace SyreMex.App;
 
@@ -42,7 +31,6 @@ public partial class MainWindow : Window
     private const int BlinkCycles = 4;
     private DispatcherTimer? _liveStateCalmTimer;
     private bool _activityStatusProblem;
-    private readonly ProcessTikTokEventBridge _tikTokBridge = new();
     private DispatcherTimer? _publicUrlRecoveryTimer;
     private bool _publicUrlRecovering;
     private CloudAuthenticationService? _cloudAuthentication;

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.WebSockets;
 using System.Windows;
 using SyreMex.App.ViewModels;
-using SyreMex.Core;
 
 namespace SyreMex.App;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 namespace SyreMex.App.Services;

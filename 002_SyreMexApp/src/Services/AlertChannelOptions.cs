@@ -1,4 +1,3 @@
-using SyreMex.Core.Alerts;
 
 namespace SyreMex.App.Services;
 

@@ -1,4 +1,3 @@
-using SyreMex.Core.Domain;
 
 namespace SyreMex.App.Services;
 

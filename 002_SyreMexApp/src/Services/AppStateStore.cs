@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SyreMex.App.ViewModels;
-using SyreMex.Core.Configuration;
 using SyreMex.Core.Live;
 
 namespace SyreMex.App.Services;

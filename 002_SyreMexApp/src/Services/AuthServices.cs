@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Auth0.OidcClient;
 using Duende.IdentityModel.OidcClient.Browser;
-using SyreMex.Core;
 
 namespace SyreMex.App.Services;
 

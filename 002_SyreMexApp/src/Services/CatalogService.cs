@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using SyreMex.App.ViewModels;
 using System.Text.Json;
-using SyreMex.Core.Bridge.RoblMusi;
 using SyreMex.Core.Games;
 using SyreMex.Core.Live;
 

@@ -1,4 +1,3 @@
-using SyreMex.Core.Models;
 
 namespace SyreMex.App.Services;
 

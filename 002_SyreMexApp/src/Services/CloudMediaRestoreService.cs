@@ -1,3 +1,4 @@
+using System.IO;
 using SyreMex.App.ViewModels;
 
 namespace SyreMex.App.Services;

@@ -1,3 +1,4 @@
+using System.IO;
 namespace SyreMex.App.Services;
 
 /// <summary>Local upload filtering by accepted formats, size limits and personal quota.</summary>

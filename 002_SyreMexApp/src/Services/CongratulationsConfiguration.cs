@@ -7,8 +7,8 @@ public sealed record CongratulationsConfiguration(
     int DurationMs,
     bool ShowAvatar,
     string Title = "Felicitaciones",
-    string TitleColor = DefaultTitleColor,
-    int TitleFontSize = DefaultTitleFontSize,
+    string TitleColor = CongratulationsConfiguration.DefaultTitleColor,
+    int TitleFontSize = CongratulationsConfiguration.DefaultTitleFontSize,
     string TitleFontFamily = "Segoe UI",
     string TitlePosition = "Top")
 {

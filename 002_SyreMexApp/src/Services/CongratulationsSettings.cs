@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using SyreMex.App.ViewModels;
-using SyreMex.Core.Telemetry;
 
 namespace SyreMex.App.Services;
 

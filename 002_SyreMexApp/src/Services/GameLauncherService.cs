@@ -3,7 +3,6 @@ using System.IO;
 
 namespace SyreMex.App.Services;
 
-public sealed record GameLaunchResult(bool Success, string Message);
 
 /// <summary>
 /// Abre cada juego con su programa oficial. Era la pata que faltaba tras la

@@ -16,8 +16,8 @@ public sealed class OverlayWebServer : IAsyncDisposable
     /// One buffer per declared AlertChannel value, built once. The set of keys never changes
     /// afterwards, so lookups by a valid channel always succeed.
     /// </summary>
-    private readonly IReadOnlyDictionary<SyreMex.Core.AlertChannel, SlotEventBuffer> _alertChannels =
-        Enum.GetValues<SyreMex.Core.AlertChannel>().ToDictionary(channel => channel, _ => new SlotEventBuffer());
+    private readonly IReadOnlyDictionary<AlertChannel, SlotEventBuffer> _alertChannels =
+        Enum.GetValues<AlertChannel>().ToDictionary(channel => channel, _ => new SlotEventBuffer());
     private readonly SlotEventBuffer _presentation = new();
     private readonly SlotEventBuffer _tts = new();
     private readonly ConcurrentDictionary<Guid, TtsAudioPayload> _ttsAudio = new();
@@ -161,7 +161,7 @@ public sealed class OverlayWebServer : IAsyncDisposable
             });
 
             // The root path serves the General1 alert page.
-            app.MapGet("/", () => Results.Content(HtmlForChannel(SyreMex.Core.AlertChannel.General1), "text/html"));
+            app.MapGet("/", () => Results.Content(HtmlForChannel(AlertChannel.General1), "text/html"));
             app.MapGet("/alerts/game/{channel:int}", (int channel) => ServeAlert("game", channel));
             app.MapGet("/alerts/general/{channel:int}", (int channel) => ServeAlert("general", channel));
             app.MapGet("/health", (HttpContext context) =>
@@ -255,7 +255,7 @@ public sealed class OverlayWebServer : IAsyncDisposable
         }
     }
 
-    public void Publish(SyreMex.Core.AlertLiveMessage message)
+    public void Publish(AlertLiveMessage message)
     {
         var transformed = message with
         {
@@ -338,11 +338,11 @@ public sealed class OverlayWebServer : IAsyncDisposable
     /// </summary>
     public void InterruptOverlayAudio() => _overlayControl = new OverlayControlSnapshot(Interlocked.Increment(ref _leaderboardVersion), "stop-audio");
 
-    public void UpdateLeaderboard(SyreMex.Core.LeaderboardKind kind,
-        SyreMex.Core.LeaderboardConfiguration configuration,
-        IReadOnlyList<SyreMex.Core.LeaderboardEntry> entries)
+    public void UpdateLeaderboard(LeaderboardKind kind,
+        LeaderboardConfiguration configuration,
+        IReadOnlyList<LeaderboardEntry> entries)
     {
-        var key = kind == SyreMex.Core.LeaderboardKind.Donors ? "donors" : "likes";
+        var key = kind == LeaderboardKind.Donors ? "donors" : "likes";
         _leaderboards[key] = new LeaderboardWebSnapshot(configuration.Title, configuration.ShowAvatars,
             configuration.Alignment, entries, Interlocked.Increment(ref _leaderboardVersion));
     }
@@ -353,17 +353,17 @@ public sealed class OverlayWebServer : IAsyncDisposable
     /// sola y no puede asumir en qué grupo se colocó la capa: el título viaja
     /// con el dato y siempre corresponde al grupo al que pertenece.
     /// </summary>
-    public void UpdateLastActivity(SyreMex.Core.LastActivityKind kind, string title, SyreMex.Core.LastActivityEntry? entry)
+    public void UpdateLastActivity(LastActivityKind kind, string title, LastActivityEntry? entry)
     {
-        var key = SyreMex.Core.LastActivityKinds.Key(kind);
+        var key = LastActivityKinds.Key(kind);
         _lastActivities[key] = new LastActivityWebSnapshot(title, entry?.DisplayName, entry?.AvatarUrl,
             Interlocked.Increment(ref _leaderboardVersion));
     }
 
     public void UpdateWinGoal(string title, int current, int goal) => _winGoal = new WinGoalWebSnapshot(title, current, goal, Interlocked.Increment(ref _leaderboardVersion));
 
-    public void UpdateVictoryDefeat(int victories, int defeats, SyreMex.Core.VictoryDefeatEntitySelection defeatEntity,
-        SyreMex.Core.VictoryDefeatEntitySelection victoryEntity, SyreMex.Core.VictoryDefeatAppearance appearance)
+    public void UpdateVictoryDefeat(int victories, int defeats, VictoryDefeatEntitySelection defeatEntity,
+        VictoryDefeatEntitySelection victoryEntity, VictoryDefeatAppearance appearance)
     {
         // The fixed GUIDs give the left and right entity images each one stable media token across
         // updates. Counts below zero are clamped to 0 before they are published.
@@ -376,10 +376,10 @@ public sealed class OverlayWebServer : IAsyncDisposable
             Interlocked.Increment(ref _leaderboardVersion));
     }
 
-    public void PublishCongratulations(SyreMex.Core.LeaderboardKind kind, int option,
-        SyreMex.Core.LeaderboardEntry winner, SyreMex.Core.CongratulationsConfiguration configuration)
+    public void PublishCongratulations(LeaderboardKind kind, int option,
+        LeaderboardEntry winner, CongratulationsConfiguration configuration)
     {
-        var rankingKind = kind == SyreMex.Core.LeaderboardKind.Donors ? "donors" : "likes";
+        var rankingKind = kind == LeaderboardKind.Donors ? "donors" : "likes";
         // Any option of 1 or less maps to the first slot, and every higher option maps to the "-2"
         // slot. So options 3 and up share the second set of media.
         var selectedKind = option <= 1 ? rankingKind : rankingKind + "-2";
@@ -404,13 +404,13 @@ public sealed class OverlayWebServer : IAsyncDisposable
     /// <summary>
     /// Publica en la capa Presentación un recurso «Elementos flotantes en
     /// pantalla». No es Felicitaciones: no anuncia a un ganador, de modo que
-    /// <see cref="SyreMex.Core.FreeMediaLayerOptionSettings.Message"/>
+    /// <see cref="FreeMediaLayerOptionSettings.Message"/>
     /// es el único texto que se dibuja.
     ///
     /// Cada opción de este recurso tiene su propio id fijo para registrar su
     /// medio.
     /// </summary>
-    public void PublishFreeMedia(SyreMex.Core.FreeMediaLayerOptionSettings settings, int option)
+    public void PublishFreeMedia(FreeMediaLayerOptionSettings settings, int option)
     {
         settings = settings.Normalize();
         // Options outside 1 to 4 are clamped, so 0 uses option 1's id and 9 uses option 4's. The
@@ -522,7 +522,7 @@ public sealed class OverlayWebServer : IAsyncDisposable
 
     private IResult ServeLastActivity(string kind)
     {
-        if (!SyreMex.Core.LastActivityKinds.TryParse(kind, out _))
+        if (!LastActivityKinds.TryParse(kind, out _))
         {
             return Results.NotFound();
         }
@@ -534,17 +534,17 @@ public sealed class OverlayWebServer : IAsyncDisposable
 
     private IResult ServeLastActivityData(string kind)
     {
-        if (!SyreMex.Core.LastActivityKinds.TryParse(kind, out var parsed))
+        if (!LastActivityKinds.TryParse(kind, out var parsed))
         {
             return Results.NotFound();
         }
 
-        var key = SyreMex.Core.LastActivityKinds.Key(parsed);
+        var key = LastActivityKinds.Key(parsed);
         return _lastActivities.TryGetValue(key, out var snapshot)
             ? Results.Json(snapshot)
             // El título figura también en el estado vacío: la página sola no
             // puede saber qué título corresponde a este grupo.
-            : Results.Json(new LastActivityWebSnapshot(SyreMex.Core.LastActivitySettings.Default.Title(parsed),
+            : Results.Json(new LastActivityWebSnapshot(LastActivitySettings.Default.Title(parsed),
                 null, null, 0));
     }
 
@@ -684,7 +684,7 @@ async function poll(){try{const r=await fetch('/park/roblox',{cache:'no-store'})
         return _leaderboards.TryGetValue(kind, out var snapshot)
             ? Results.Json(snapshot)
             : Results.Json(new LeaderboardWebSnapshot(kind == "donors" ? "Principales donadores" : "Principales de Me gusta",
-                true, "Left", Array.Empty<SyreMex.Core.LeaderboardEntry>(), 0));
+                true, "Left", Array.Empty<LeaderboardEntry>(), 0));
     }
 
     private IResult ServeAlert(string category, int number)
@@ -712,20 +712,20 @@ async function poll(){try{const r=await fetch('/park/roblox',{cache:'no-store'})
     /// its value has meaning only when the method returns true. The ranges here must match the
     /// clamps in LocalGameAlertUrl and LocalGeneralAlertUrl.
     /// </summary>
-    private static bool TryAlertChannel(string category, int number, out SyreMex.Core.AlertChannel channel)
+    private static bool TryAlertChannel(string category, int number, out AlertChannel channel)
     {
-        channel = SyreMex.Core.AlertChannel.Game1;
+        channel = AlertChannel.Game1;
         if (string.Equals(category, "game", StringComparison.OrdinalIgnoreCase)
             && number is >= 1 and <= 2)
         {
-            channel = SyreMex.Core.AlertChannels.Game(number);
+            channel = AlertChannels.Game(number);
             return true;
         }
 
         if (string.Equals(category, "general", StringComparison.OrdinalIgnoreCase)
             && number is >= 1 and <= 3)
         {
-            channel = SyreMex.Core.AlertChannels.General(number);
+            channel = AlertChannels.General(number);
             return true;
         }
 
@@ -833,7 +833,7 @@ async function poll(){try{const r=await fetch('/park/roblox',{cache:'no-store'})
     private sealed record BufferedEvent(long Id, string Payload);
     private sealed record PollResult(long Cursor, IReadOnlyList<BufferedEvent> Messages);
     private sealed record LeaderboardWebSnapshot(string Title, bool ShowAvatars,
-        string Alignment, IReadOnlyList<SyreMex.Core.LeaderboardEntry> Entries, long Version);
+        string Alignment, IReadOnlyList<LeaderboardEntry> Entries, long Version);
     private sealed record LastActivityWebSnapshot(string Title, string? DisplayName,
         string? AvatarUrl, long Version);
     private sealed record WinGoalWebSnapshot(string Title, int Current, int Goal, long Version);
@@ -919,8 +919,8 @@ async function poll(){try{const r=await fetch('/park/roblox',{cache:'no-store'})
     /// already buffered. A reloaded page with the same instance id resumes from min(saved,
     /// current), so a saved cursor can never sit ahead of the buffer.
     /// </summary>
-    private string HtmlForChannel(SyreMex.Core.AlertChannel channel) =>
-        Html.Replace("__POLL_PATH__", SyreMex.Core.AlertChannels.PollPath(channel))
+    private string HtmlForChannel(AlertChannel channel) =>
+        Html.Replace("__POLL_PATH__", AlertChannels.PollPath(channel))
             .Replace("__INITIAL_CURSOR__", _alertChannels[channel].Cursor.ToString())
             .Replace("__CURSOR_KEY__", "alert-" + channel.ToString().ToLowerInvariant())
             .Replace("__INSTANCE_ID__", _instanceId);

@@ -1,8 +1,6 @@
 using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using SyreMex.App.Models;
-using SyreMex.Core.Roblox;
 
 namespace SyreMex.App.Services;
 

@@ -226,7 +226,6 @@ public sealed class RobloxUserLookupService : IDisposable
         [property: System.Text.Json.Serialization.JsonPropertyName("excludeBannedUsers")] bool ExcludeBannedUsers);
 }
 
-public enum RobloxLookupStatus { Found, NotFound, Unavailable }
 public sealed record RobloxUser(long Id, string Name, string DisplayName);
 public sealed record RobloxLookup(RobloxLookupStatus Status, RobloxUser? User);
 
@@ -264,7 +263,6 @@ public static class RobloxUsername
     }
 }
 
-public enum RobloxChatRegistrationKind { None, Username, InvalidUsername }
 public readonly record struct RobloxChatRegistration(RobloxChatRegistrationKind Kind, string Username)
 {
     public static RobloxChatRegistration None => new(RobloxChatRegistrationKind.None, string.Empty);

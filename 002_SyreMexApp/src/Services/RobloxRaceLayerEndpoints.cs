@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Routing;
 namespace SyreMex.App.Services;
 
 /// <summary>Qué mostrar de la carrera, orden y alto aproximado de cada capa.</summary>
-public sealed record RobloxRaceLayer(string Key, string Name, string Icon, string Description, int Height, int Order);
 
 /// <summary>Páginas transparentes con la marcha o los rankings de la carrera, y el JSON que
 /// consumen en vivo.

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using SyreMex.Core.Assets;
 
 namespace SyreMex.App.Services;
 

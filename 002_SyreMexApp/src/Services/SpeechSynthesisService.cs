@@ -1,4 +1,3 @@
-using SyreMex.App.Domain;
 
 namespace SyreMex.App.Services;
 

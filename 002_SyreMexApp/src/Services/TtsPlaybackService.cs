@@ -6,8 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using SyreMex.Core.Data;
-using SyreMex.Core.Data.Repositories;
 using SyreMex.Core.Live;
 
 namespace SyreMex.App.Services;

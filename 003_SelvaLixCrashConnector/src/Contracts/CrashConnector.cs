@@ -15,7 +15,7 @@ namespace SelvaLix.CrashConnector.Contracts;
 /// </summary>
 public sealed record CrashEventResponse(
     [property: JsonPropertyName("ok")]
-    bool Ok,
+    bool Accepted,
     [property: JsonPropertyName("status")]
     string Status,
     [property: JsonPropertyName("message")]
@@ -23,9 +23,9 @@ public sealed record CrashEventResponse(
     [property: JsonPropertyName("request_id")]
     string RequestId,
     [property: JsonPropertyName("value_before")]
-    int? ValueBefore = null,
+    int? Before = null,
     [property: JsonPropertyName("value_after")]
-    int? ValueAfter = null);
+    int? After = null);
 
 /// <summary>
 /// Lives, Masks and Wumpa are nullable, so a missing reading goes out as null rather than a
