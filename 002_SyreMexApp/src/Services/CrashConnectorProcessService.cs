@@ -180,6 +180,9 @@ public sealed class CrashConnectorProcessService : IDisposable
         {
             candidates.Add(Path.Combine(
                 localBuild, configuration, "net10.0-windows", relativePath));
+            // The connector that this repo builds, found from the checkout's root.
+            candidates.Add(Path.Combine(AccountProfileStorage.FindProjectRoot(),
+                "003_SelvaLixCrashConnector", "bin", configuration, "net10.0", relativePath));
         }
 
         return candidates;

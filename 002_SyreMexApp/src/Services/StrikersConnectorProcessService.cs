@@ -25,7 +25,7 @@ public sealed class StrikersConnectorProcessService : IDisposable
         // under the user profile; the first existing file wins.
         var candidates=new List<string>{Path.Combine(AppContext.BaseDirectory,"Connectors","StrikersConnector",ExecutableName),Path.Combine(AppContext.BaseDirectory,ExecutableName)};
         var repoRoot=Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"SelvaLix-Local","Builds","StrikersConnector","bin"]);
-        foreach(var configuration in new[]{"Debug","Release"})candidates.Add(Path.Combine(repoRoot,configuration,"net10.0-windows",ExecutableName));
+        foreach(var configuration in new[]{"Debug","Release"}){candidates.Add(Path.Combine(repoRoot,configuration,"net10.0-windows",ExecutableName));candidates.Add(Path.Combine(AccountProfileStorage.FindProjectRoot(),"005_SelvaLixStrikersConnector","bin",configuration,"net10.0",ExecutableName));}
         return candidates.FirstOrDefault(File.Exists);
     }
     /// <summary>
