@@ -39,7 +39,7 @@ public sealed record StrikersItemModeResponse(
     [property: JsonPropertyName("message")]
     string Message,
     [property: JsonPropertyName("automatic_items")]
-    bool? AutomaticItems
+    bool? AutomaticItems = null
 );
 
 /// <summary>

@@ -20,11 +20,11 @@ public sealed record StrikersSnapshot(
 {
     /// <summary>Hay partido en curso, con el reloj avanzando.</summary>
     public bool MatchInProgress =>
-        State is StrikersGameState.Playing or StrikersGameState.SuddenDeath;
+        State is StrikersGameState.Gameplay or StrikersGameState.Overtime;
 
     /// <summary>Hay partido en pantalla (en juego, en los goles o pitando el final).</summary>
-    public bool MatchExists => State is StrikersGameState.GoalScored or StrikersGameState.GameOver
-        or StrikersGameState.Playing or StrikersGameState.SuddenDeath;
+    public bool MatchExists => State is StrikersGameState.PostGoal or StrikersGameState.EndGame
+        or StrikersGameState.Gameplay or StrikersGameState.Overtime;
 
     /// <summary>Segundos que quedan en el partido.</summary>
     public float Remaining => Math.Max(0f, GameDuration - Clock.Timer);
