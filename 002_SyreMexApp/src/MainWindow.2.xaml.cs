@@ -436,7 +436,7 @@ public partial class MainWindow : Window
                 await RefreshKickLinkAsync();
             await RefreshRobloxMusicAsync();
             await MediaLibraryPanel.OnAuthenticationChangedAsync();
-            await RestoreCloudMediaAsync();
+            await RestoreCloudMediaReferencesAsync();
         }
 
         var accessLabel = access.IsAdministrator ? "Administrador" : access.HasFullAccess ? "Acceso total" : "Acceso limitado";
