@@ -122,9 +122,9 @@ public sealed class StrikersActionExecutor
                     : $"Sin efecto: el marcador ya está en {before}, que es el tope.");
         }
 
-        // The score sits 60 bytes past the team's address, and the write counts only once the same
+        // The score sits 64 bytes past the team's address, and the write counts only once the same
         // value reads back.
-        uint address = team.Address + 60u;
+        uint address = team.Address + 64u;
         if (!memory.TryWriteInt32(address, after) ||
             !memory.TryReadInt32(address, out int confirmed) ||
             confirmed != after)

@@ -89,11 +89,11 @@ public sealed class StrikersProcessService : IDisposable
         // relative to clockAddress rather than gameAddress.
         if (!memory.TryReadPointer(gameAddress + 12u, out var clockAddress))
             return false;
-        if (!memory.TryReadSingle(clockAddress + 4u, out var endTime))
+        if (!memory.TryReadSingle(clockAddress + 12u, out var endTime))
             return false;
         if (!memory.TryReadSingle(clockAddress + 8u, out var timer))
             return false;
-        if (!memory.TryReadSingle(clockAddress + 12u, out var timeScale))
+        if (!memory.TryReadSingle(clockAddress + 4u, out var timeScale))
             return false;
         if (!memory.TryReadInt32(clockAddress + 24u, out var clockState))
             return false;
