@@ -155,7 +155,7 @@ public sealed class BBR2ActionExecutor
             return Reject(request, "write_validation_failed", "La verificación posterior no confirmó el valor escrito.");
         }
         return new BBR2EventResponse(
-            Accepted: true,
+            Ok: true,
             Status: "executed",
             Message: "Acción confirmada por el conector BBR2.",
             RequestId: request.RequestId);
@@ -169,7 +169,7 @@ public sealed class BBR2ActionExecutor
         Math.Abs(actual - expected) <= Math.Max(0.0001, Math.Abs(expected) * 0.0001);
 
     private static BBR2EventResponse Reject(BBR2EventRequest request, string status, string message) =>
-        new(Accepted: false, Status: status, Message: message, RequestId: request.RequestId ?? string.Empty);
+        new(Ok: false, Status: status, Message: message, RequestId: request.RequestId ?? string.Empty);
 }
 
 /// <summary>

@@ -17,21 +17,21 @@ namespace SelvaLix.BBR2Connector.Actions;
 
 public sealed class BBR2RivalEffectService
 {
-    private const long MarkerOffset = 52;
-    private const long ControllerOffset = 648;
+    internal const long MarkerOffset = 52;
+    internal const long ControllerOffset = 648;
     private const long VehicleDefinitionOffset = 400;
     private const long DurationMultiplierOffset = 316;
     private const long RacePositionOffset = 1888;
-    private const long LoserHelperVtableRva = 0xA75D48;
-    private const long ManagerGlobalRva = 0xD6A948;
-    private const long SlotSOffset = 16;
-    private const int SlotDataSize = 36;
+    internal const long LoserHelperVtableRva = 0xA75D48;
+    internal const long ManagerGlobalRva = 0xD6A948;
+    internal const long SlotSOffset = 16;
+    internal const int SlotDataSize = 36;
     /// <summary>
     /// Caps how many candidate records either scan collects, so a region full of matching values
     /// stops at 64.
     /// </summary>
     private const int MaximumRacers = 64;
-    private const string PlayerMarker = "PlacedVehicle00";
+    internal const string PlayerMarker = "PlacedVehicle00";
     private const string MarkerPrefix = "PlacedVehicle";
     private readonly BBR2NaturalPowerUpService _players;
     private readonly BBR2PatternScanner _scanner = new();
@@ -138,7 +138,7 @@ public sealed class BBR2RivalEffectService
 
         return [.. rivals.OrderBy(rival => rival.Position)];
     }
-    private static bool TryFillSlot(BBR2ProcessContext context, Rival rival, ulong powerUp)
+    internal static bool TryFillSlot(BBR2ProcessContext context, Rival rival, ulong powerUp)
     {
         IntPtr slot = rival.Controller + (nint)SlotSOffset;
         // The slot's current 36 bytes are kept so a failed or mismatched write can be rolled back.
@@ -170,7 +170,7 @@ public sealed class BBR2RivalEffectService
         return true;
     }
 
-    private static bool TryLookupPowerUp(BBR2MemoryAccessor memory, ulong manager, string name, out ulong powerUp)
+    internal static bool TryLookupPowerUp(BBR2MemoryAccessor memory, ulong manager, string name, out ulong powerUp)
     {
         powerUp = 0;
         // Two-stage key: FNV-1a 32 over the UTF-8 name, then FNV-1a 64 over the four bytes of that
@@ -204,7 +204,7 @@ public sealed class BBR2RivalEffectService
         return false;
     }
 
-    private static bool TryReadUInt64(BBR2MemoryAccessor memory, nint address, out ulong value)
+    internal static bool TryReadUInt64(BBR2MemoryAccessor memory, nint address, out ulong value)
     {
         value = 0;
         return memory.TryReadBytes(address, sizeof(ulong), out var bytes) &&
@@ -230,7 +230,7 @@ public sealed class BBR2RivalEffectService
     /// Accepts 0x10000 through 0x7FFFFFFFFFFF, so zero and other small values are never followed as
     /// pointers.
     /// </summary>
-    private static bool LooksLikeUserPointer(ulong value) =>
+    internal static bool LooksLikeUserPointer(ulong value) =>
         value >= 0x10000 && value <= 0x7ffffffffffful;
 
     private static uint Fnv1a32(ReadOnlySpan<byte> bytes)
@@ -254,5 +254,5 @@ public sealed class BBR2RivalEffectService
     /// </summary>
     private static BBR2EventResponse Reject(BBR2EventRequest request, string status, string message) =>
         new(false, status, message, request.RequestId ?? string.Empty);
-    private sealed record Rival(IntPtr Entity, IntPtr Controller, int Position);
+    internal sealed record Rival(IntPtr Entity, IntPtr Controller, int Position);
 }

@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using System.Linq;
+using System.Text.Json.Serialization;
 using SelvaLix.BBR2Connector.Memory;
 
 namespace SelvaLix.BBR2Connector.Diagnostics;
@@ -146,3 +147,13 @@ public sealed class BBR2DiagnosticService(BBR2ProcessService processes)
         return true;
     }
 }
+
+public sealed record DiagnosticReadRequest(
+    [property: JsonPropertyName("address")] string Address,
+    [property: JsonPropertyName("value_type")] string ValueType);
+
+public sealed record DiagnosticAobRequest([property: JsonPropertyName("pattern")] string Pattern);
+
+public sealed record DiagnosticPointerRequest(
+    [property: JsonPropertyName("base_address")] string BaseAddress,
+    [property: JsonPropertyName("offsets")] IReadOnlyList<long> Offsets);

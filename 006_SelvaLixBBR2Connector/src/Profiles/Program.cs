@@ -9,6 +9,7 @@
 using System.Text.Json;
 using SelvaLix.BBR2Connector.Actions;
 using SelvaLix.BBR2Connector.Contracts;
+using SelvaLix.BBR2Connector.Diagnostics;
 using SelvaLix.BBR2Connector.Health;
 using SelvaLix.BBR2Connector.Memory;
 using SelvaLix.BBR2Connector.Profiles;
@@ -42,8 +43,14 @@ builder.Services.AddSingleton<BBR2TrackPowerUpModeService>();
 builder.Services.AddSingleton<BBR2ActionExecutor>();
 builder.Services.AddSingleton<BBR2RequestDeduplicator>();
 builder.Services.AddSingleton<BBR2HealthService>();
+builder.Services.AddSingleton<BBR2DiagnosticService>();
 var app = builder.Build();
 app.MapGet("/health", (BBR2HealthService health) => Results.Ok(health.GetHealth()));
+app.MapGet("/diagnostics/process", (BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.ProcessInfo()));
+app.MapGet("/diagnostics/modules", (BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.Modules()));
+app.MapPost("/diagnostics/read", (DiagnosticReadRequest request, BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.Read(request)));
+app.MapPost("/diagnostics/aob", (DiagnosticAobRequest request, BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.Scan(request)));
+app.MapPost("/diagnostics/pointer", (DiagnosticPointerRequest request, BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.ResolvePointer(request)));
 app.MapPost("/race/warmup", (BBR2RaceWarmupService warmup) =>
     Results.Ok(new
     {
