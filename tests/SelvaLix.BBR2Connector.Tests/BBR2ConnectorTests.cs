@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SelvaLix.BBR2Connector.Contracts;
+using SelvaLix.ConnectorTests;
 using Xunit;
 
 namespace SelvaLix.BBR2Connector.Tests;
@@ -45,35 +46,10 @@ public sealed class BBR2ConnectorTests : IDisposable
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "profiles", "bbr2-standin.json"), profile);
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>Starts a connector through Program's entry point and waits until it answers.</summary>
-    private static async Task<string> StartConnectorAsync()
+    private static Task<string> StartConnectorAsync()
     {
         WriteStandInProfile();
-        var port = FreePort();
-        string[] args = ["--port", port.ToString()];
-        new Thread(() => typeof(BBR2EventRequest).Assembly.EntryPoint!.Invoke(null, [args])) { IsBackground = true }.Start();
-        var baseUrl = $"http://127.0.0.1:{port}";
-        for (var attempt = 0; ; attempt++)
-        {
-            try
-            {
-                await Http.GetFromJsonAsync<JsonElement>(baseUrl + "/health");
-                return baseUrl;
-            }
-            catch (HttpRequestException) when (attempt < 50)
-            {
-                await Task.Delay(200);
-            }
-        }
+        return ConnectorTestHost.StartConnectorAsync(typeof(BBR2EventRequest).Assembly, Http);
     }
 
     private static async Task<(HttpStatusCode Code, JsonElement Body)> SendAsync(string baseUrl, string path, object? body = null)

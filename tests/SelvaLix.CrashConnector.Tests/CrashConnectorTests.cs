@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using SelvaLix.CrashConnector.Contracts;
+using SelvaLix.ConnectorTests;
 using Xunit;
 
 namespace SelvaLix.CrashConnector.Tests;
@@ -15,28 +16,16 @@ public sealed class CrashConnectorTests
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private static void Run(Assembly assembly, params string[] args) =>
-        new Thread(() => assembly.EntryPoint!.Invoke(null, [args])) { IsBackground = true }.Start();
-
     /// <summary>Starts a stand-in emulator (unless emulatorPort is given) and a connector in front of it.</summary>
     private static async Task<string> StartAsync(int? emulatorPort = null, params string[] standInArgs)
     {
         if (emulatorPort is null)
         {
-            emulatorPort = FreePort();
-            Run(Assembly.Load("PcsxReduxStandIn"), ["--port", emulatorPort.ToString()!, .. standInArgs]);
+            emulatorPort = ConnectorTestHost.FreePort();
+            ConnectorTestHost.Run(Assembly.Load("PcsxReduxStandIn"), ["--port", emulatorPort.ToString()!, .. standInArgs]);
         }
-        var port = FreePort();
-        Run(typeof(CrashEventRequest).Assembly, "--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
+        var port = ConnectorTestHost.FreePort();
+        ConnectorTestHost.Run(typeof(CrashEventRequest).Assembly, "--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
         var baseUrl = $"http://127.0.0.1:{port}";
         for (var attempt = 0; ; attempt++)
         {
@@ -120,7 +109,7 @@ public sealed class CrashConnectorTests
     [Fact]
     public async Task Unreachable_emulator_and_missing_script_are_reported()
     {
-        var unreachable = await StartAsync(FreePort());
+        var unreachable = await StartAsync(ConnectorTestHost.FreePort());
         var health = await HealthAsync(unreachable);
         Assert.False(health.GetProperty("emulator_reachable").GetBoolean());
         Assert.Equal("emulator_unreachable", health.GetProperty("status").GetString());
@@ -134,11 +123,11 @@ public sealed class CrashConnectorTests
     [Fact]
     public async Task Map_watcher_queries_the_state_every_second()
     {
-        var emulatorPort = FreePort();
+        var emulatorPort = ConnectorTestHost.FreePort();
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{emulatorPort}/");
         listener.Start();
-        Run(typeof(CrashEventRequest).Assembly, "--port", FreePort().ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
+        ConnectorTestHost.Run(typeof(CrashEventRequest).Assembly, "--port", ConnectorTestHost.FreePort().ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
         var stopAt = DateTime.UtcNow.AddSeconds(4);
         var stateQueries = 0;
         while (DateTime.UtcNow < stopAt)

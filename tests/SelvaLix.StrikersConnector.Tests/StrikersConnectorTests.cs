@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using SelvaLix.StrikersConnector.Contracts;
+using SelvaLix.ConnectorTests;
 using SelvaLix.StrikersConnector.Memory;
 using Xunit;
 
@@ -39,35 +40,8 @@ public sealed class StrikersConnectorTests : IDisposable
         _dolphin = null;
     }
 
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    /// <summary>Starts a connector through Program's entry point and waits until it answers.</summary>
-    private static async Task<string> StartConnectorAsync()
-    {
-        var port = FreePort();
-        string[] args = ["--port", port.ToString()];
-        new Thread(() => typeof(StrikersEventRequest).Assembly.EntryPoint!.Invoke(null, [args])) { IsBackground = true }.Start();
-        var baseUrl = $"http://127.0.0.1:{port}";
-        for (var attempt = 0; ; attempt++)
-        {
-            try
-            {
-                await GetAsync(baseUrl, "/health");
-                return baseUrl;
-            }
-            catch (HttpRequestException) when (attempt < 50)
-            {
-                await Task.Delay(200);
-            }
-        }
-    }
+    private static Task<string> StartConnectorAsync() =>
+        ConnectorTestHost.StartConnectorAsync(typeof(StrikersEventRequest).Assembly, Http);
 
     private static async Task<JsonElement> GetAsync(string baseUrl, string path) =>
         await Http.GetFromJsonAsync<JsonElement>(baseUrl + path);
