@@ -8,7 +8,6 @@
 using System;
 using System.Diagnostics;
 using PvZFusionConnector.Configuration;
-using PvZFusionConnector.Rendering;
 
 namespace PvZFusionConnector.Runtime;
 
@@ -89,9 +88,9 @@ public sealed class MainThreadDispatcher
             result = new ActionExecutionResult(
                 "action_unknown",
                 false,
-                ExecutedSun: null,
-                ResultingSun: null,
-                ItemKey: item.ItemKey);
+                BalanceBefore: null,
+                BalanceAfter: null,
+                ActionKey: item.ItemKey);
         }
 
         // TrySetResult does not throw if the completion is already set. The overlay is handled

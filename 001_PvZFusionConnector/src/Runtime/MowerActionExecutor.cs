@@ -63,7 +63,7 @@ namespace PvZFusionConnector.Runtime
                     null,
                     null,
                     actionKey,
-                    ExceptionType: exceptionType));
+                    Diagnostic: exceptionType));
             }
         }
 

@@ -93,7 +93,7 @@ public sealed partial class PvZGameClient : IGameConnectorClient, IDisposable
         var confirmation = kind == "zombie" ? ZombieConfirmation : kind == "mower" ? MowerConfirmation : PlantConfirmation;
         using var request = new HttpRequestMessage(HttpMethod.Put, new Uri(_baseUri, "arm/" + kind))
         {
-            Content = JsonContent.Create(new { item_key = itemKey, confirm = confirmation })
+            Content = JsonContent.Create(new { action = itemKey, confirmation })
         };
         using var response = await _http.SendAsync(request, cancellationToken);
         var payload = await ReadJsonAsync(response, cancellationToken);
