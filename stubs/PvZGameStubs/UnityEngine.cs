@@ -16,18 +16,24 @@ namespace UnityEngine
 
     public static class Input
     {
+        private static readonly System.Collections.Concurrent.ConcurrentQueue<KeyCode> Pending = new();
         private static readonly HashSet<KeyCode> Held = new();
-        private static readonly HashSet<KeyCode> Down = new();
 
-        /// <summary>The host presses keys for the next frame; EndFrame releases them.</summary>
+        /// <summary>Keys pressed from any thread are held for the next frame.</summary>
         public static void Press(params KeyCode[] keys)
         {
-            foreach (var key in keys) { Held.Add(key); Down.Add(key); }
+            foreach (var key in keys) Pending.Enqueue(key);
         }
 
-        public static void EndFrame() { Held.Clear(); Down.Clear(); }
+        /// <summary>The host starts each frame with the keys pressed since the last one.</summary>
+        public static void BeginFrame()
+        {
+            Held.Clear();
+            while (Pending.TryDequeue(out var key)) Held.Add(key);
+        }
+
         public static bool GetKey(KeyCode key) => Held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Held.Contains(key);
     }
 
     public static class Time

@@ -33,8 +33,8 @@ mod.OnInitializeMelon();
 while (!stopping.Wait(16))
 {
     ReadKeys();
+    Input.BeginFrame();
     mod.OnUpdate();
-    Input.EndFrame();
 }
 mod.OnDeinitializeMelon();
 

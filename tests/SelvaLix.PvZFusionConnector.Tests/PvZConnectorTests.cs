@@ -88,6 +88,7 @@ public sealed class PvZConnectorTests(PvZHostFixture host) : IClassFixture<PvZHo
     [Fact]
     public async Task ValidatedOnlyActionsNeedTheArmAndItIsUsedOnce()
     {
+        await Task.Delay(1100); // a fresh rate-limit window for its requests
         var (refused, _) = await SendAsync(HttpMethod.Post, "/event", Event("pvz_spawn_wall_nut"));
         Assert.Equal(HttpStatusCode.Conflict, refused);
         var (_, wrongPhrase) = await SendAsync(HttpMethod.Put, "/arm/plant", """{"action":"pvz_spawn_wall_nut","confirmation":"ARMAR PODADORAS UNA VEZ"}""");
@@ -103,6 +104,25 @@ public sealed class PvZConnectorTests(PvZHostFixture host) : IClassFixture<PvZHo
 
         var (_, disarmed) = await SendAsync(HttpMethod.Delete, "/arm/plant");
         Assert.Equal("validated_only", disarmed.GetProperty("mode").GetString());
+    }
+
+    [Fact]
+    public async Task KeyboardArmLetsOneBasicPlantThrough()
+    {
+        await Task.Delay(1100); // a fresh rate-limit window for its requests
+        var (before, _) = await SendAsync(HttpMethod.Post, "/event", Event("pvz_spawn_basic_plant"));
+        Assert.Equal(HttpStatusCode.Conflict, before);
+        Input.Press(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.F9);
+        await Task.Delay(300);
+        var (_, health) = await SendAsync(HttpMethod.Get, "/health");
+        Assert.Equal("armed_plant_test", health.GetProperty("mode").GetString());
+
+        var (code, body) = await SendAsync(HttpMethod.Post, "/event", Event("pvz_spawn_basic_plant"));
+        Assert.Equal(HttpStatusCode.OK, code);
+        Assert.Equal("executed", body.GetProperty("status").GetString());
+        var (_, consumed) = await SendAsync(HttpMethod.Get, "/health");
+        Assert.Equal("test_consumed", consumed.GetProperty("mode").GetString());
+        await SendAsync(HttpMethod.Delete, "/arm/plant");
     }
 
     [Fact]
