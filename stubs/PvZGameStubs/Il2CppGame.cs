@@ -35,13 +35,13 @@ namespace Il2Cpp
         public List<Mower> mowerArray = new();
         public int theSun { get; set; }
 
-        /// <summary>A board of rows and columns, every row a lawn with a mower, as a level starts.</summary>
+        /// <summary>A board of lawn rows and columns with its sun; the host places the mowers.</summary>
         public Board(int rows, int columns, int sun)
         {
             rowNum = rows;
             columnNum = columns;
             theSun = sun;
-            gridSystem = new GridSystem(this, columns, rows);
+            gridSystem = new GridSystem(columns, rows);
             roadType = new int[rows];
         }
 
@@ -58,7 +58,7 @@ namespace Il2Cpp
     {
         private readonly Grid[,] _cells;
 
-        public GridSystem(Board board, int columns, int rows)
+        public GridSystem(int columns, int rows)
         {
             _cells = new Grid[columns, rows];
             for (int column = 0; column < columns; column++)
