@@ -263,7 +263,7 @@ public partial class CloudMediaPickerWindow : Window
                 await policyTask,
                 _allowedMediaTypes,
                 existingTask.Result.Sum(item => item.SizeBytes),
-                allowImages: true);
+                enforcePersonalQuota: true);
             // The prompted name applies only if that single file survived validation.
             if (singleDisplayName is not null && plan.Candidates.Count == 1)
                 plan = plan with

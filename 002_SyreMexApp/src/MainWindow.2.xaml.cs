@@ -10,6 +10,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using SyreMex.App.Services;
+using SyreMex.App.Services.Cloud;
 using SyreMex.App.ViewModels;
 using SyreMex.Core.Live;
 using Microsoft.Win32;

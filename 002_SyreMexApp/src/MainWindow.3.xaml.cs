@@ -462,7 +462,7 @@ public partial class MainWindow : Window
             var state = ActiveBridge.State;
             if (state is LiveConnectionState.Connected or
                          LiveConnectionState.Connecting or
-                         LiveConnectionState.RateLimited)
+                         LiveConnectionState.Reconnecting)
             {
                 try
                 {
@@ -715,9 +715,9 @@ public partial class MainWindow : Window
         {
             var state = ActiveBridge.State;
 
-            // The button toggles: a bridge that is connected, connecting or rate-limited gets
+            // The button toggles: a bridge that is connected, connecting or reconnecting gets
             // disconnected, and any other state starts a connection.
-            if (state is LiveConnectionState.Connected or LiveConnectionState.Connecting or LiveConnectionState.RateLimited)
+            if (state is LiveConnectionState.Connected or LiveConnectionState.Connecting or LiveConnectionState.Reconnecting)
             {
                 await ActiveBridge.DisconnectAsync(CancellationToken.None);
             }
@@ -729,10 +729,10 @@ public partial class MainWindow : Window
                 }
 
                 // An empty slug is still passed to the bridge. An unlinked account is then
-                // recognised afterwards by the Unavailable state.
+                // recognised afterwards by the NotLinked state.
                 await ActiveBridge.ConnectAsync(_kickLink?.ChannelSlug ?? string.Empty, CancellationToken.None);
 
-                if (ActiveBridge.State == LiveConnectionState.Unavailable)
+                if (ActiveBridge.State == LiveConnectionState.NotLinked)
                 {
                     MessageBox.Show(
                         this,

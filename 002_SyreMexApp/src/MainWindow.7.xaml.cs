@@ -678,7 +678,7 @@ public partial class MainWindow
     {
         // Diagnostics reach the visible status line only while the bridge is connecting, connected
         // or in error. Otherwise they go to the log alone.
-        if (origin?.State is LiveConnectionState.Connecting or LiveConnectionState.Connected or LiveConnectionState.Error)
+        if (origin?.State is LiveConnectionState.Connecting or LiveConnectionState.Connected or LiveConnectionState.Faulted)
         {
             SetActivityStatus(message);
             return;

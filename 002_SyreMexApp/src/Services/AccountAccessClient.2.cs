@@ -19,19 +19,19 @@ public sealed record AccountAccessSnapshot(
     [property: JsonPropertyName("limits")] AccountLimitsSnapshot Limits)
 {
     /// <summary>
-    /// Shared zero-limits instance for the limited tier: no guests and no active macros, no
-    /// entitlements, and the other quotas left null.
+    /// Shared zero-limits instance for the limited tier: no groups and no assignments per group,
+    /// no blocked layers, and the other quotas left null.
     /// </summary>
     private static readonly AccountLimitsSnapshot LimitedAccountLimits = new(
-        MaxGuests: 0,
-        MaxActiveMacros: 0,
-        DriveFileLimit: null,
-        AttachmentFileLimit: null,
-        DriveStorageBytes: null,
-        AttachmentStorageBytes: null,
-        EmailMonthlyLimit: null,
-        EmailDailyLimit: null,
-        Entitlements: Array.Empty<string>());
+        Groups: 0,
+        AssignmentsPerGroup: 0,
+        MediaPerAlert: null,
+        PersonalAssets: null,
+        RankingEntries: null,
+        RecentEntries: null,
+        GeneralAlertChannels: null,
+        GameAlertChannels: null,
+        BlockedLayers: Array.Empty<string>());
 
     public bool IsAdministrator => Role == "admin";
     public bool HasFullAccess => EffectivePlan == "full";

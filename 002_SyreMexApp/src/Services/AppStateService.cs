@@ -32,7 +32,7 @@ public sealed class AppStateService
   {
     if (!File.Exists(StateFilePath))
     {
-      return new AppStateLoadResult(Array.Empty<LoadedGroupState>(), null);
+      return new AppStateLoadResult(Array.Empty<LoadedGroupState>(), null, Array.Empty<string>());
     }
 
     try
@@ -44,7 +44,8 @@ public sealed class AppStateService
       {
         return new AppStateLoadResult(
           Array.Empty<LoadedGroupState>(),
-          "El archivo de configuración tiene una versión no compatible y no fue cargado.");
+          "El archivo de configuración tiene una versión no compatible y no fue cargado.",
+          Array.Empty<string>());
       }
 
       // An unknown or missing platform falls back to TikTok.
@@ -165,7 +166,8 @@ public sealed class AppStateService
     {
       return new AppStateLoadResult(
         Array.Empty<LoadedGroupState>(),
-        $"No se pudo cargar la configuración guardada: {exception.Message}");
+        $"No se pudo cargar la configuración guardada: {exception.Message}",
+        Array.Empty<string>());
     }
   }
 

@@ -156,7 +156,7 @@ public sealed class AsedioLiveGameClient : IGameConnectorClient, IDisposable
 
             return new GameDeliveryResult(
                 executed,
-                DeliveryRetryable: false,
+                Unknown: false,
                 (int)response.StatusCode,
                 status,
                 String(body, "message")
@@ -168,7 +168,7 @@ public sealed class AsedioLiveGameClient : IGameConnectorClient, IDisposable
             // game may already have run the action.
             return new GameDeliveryResult(
                 false,
-                DeliveryRetryable: true,
+                Unknown: true,
                 null,
                 "timeout",
                 "La solicitud agotó el tiempo; no se reintentará automáticamente.");
@@ -177,7 +177,7 @@ public sealed class AsedioLiveGameClient : IGameConnectorClient, IDisposable
         {
             return new GameDeliveryResult(
                 false,
-                DeliveryRetryable: true,
+                Unknown: true,
                 null,
                 "connection_error",
                 ex.Message);

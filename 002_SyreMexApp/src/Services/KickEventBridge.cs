@@ -30,18 +30,18 @@ public sealed class KickEventBridge(OverlayWebServer server, Func<KickLinkClient
             var kick = _client();
             if (kick is null)
             {
-                SetState(LiveConnectionState.Offline);
-                // State is set to Offline before throwing so listeners see why the connection did
+                SetState(LiveConnectionState.NotLinked);
+                // State is set to NotLinked before throwing so listeners see why the connection did
                 // not start.
                 throw new InvalidOperationException("Inicia sesión para conectar con Kick.");
             }
             SetState(LiveConnectionState.Connecting);
             var status = await kick.GetAsync(cancellationToken);
-            // An unlinked channel or an empty relay secret ends quietly as Offline with no
+            // An unlinked channel or an empty relay secret ends quietly as NotLinked with no
             // exception.
             if (!status.Linked || string.IsNullOrWhiteSpace(status.RelaySecret))
             {
-                SetState(LiveConnectionState.Offline);
+                SetState(LiveConnectionState.NotLinked);
                 return;
             }
             // Renewal failures are only reported as diagnostics; the relay still connects with the
@@ -100,7 +100,7 @@ public sealed class KickEventBridge(OverlayWebServer server, Func<KickLinkClient
             var value = document.RootElement;
             switch (LiveEventJson.Kind(value))
             {
-                case "status" when LiveEventJson.Status(value) == LiveConnectionState.Failed:
+                case "status" when LiveEventJson.Status(value) == LiveConnectionState.LiveNotFound:
                     DiagnosticReceived?.Invoke(this, "Kick informa que la transmisión no está al aire.");
                     break;
                 case "event" when LiveEventJson.Event(value) is { } eventValue:

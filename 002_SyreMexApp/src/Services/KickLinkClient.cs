@@ -11,7 +11,7 @@ namespace SyreMex.App.Services;
 public sealed class KickLinkClient : IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
-    private static readonly KickLinkStatus NotLinked = new(Linked: false);
+    private static readonly KickLinkStatus NotLinked = new(false, string.Empty, string.Empty, string.Empty, null);
 
     private readonly HttpClient _api;
     private readonly Func<CancellationToken, Task<string>> _accessToken;

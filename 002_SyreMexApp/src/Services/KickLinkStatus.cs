@@ -1,5 +1,3 @@
-using Microsoft.Web.WebView2.Core;
-
 namespace SyreMex.App.Services;
 
 /// <summary>

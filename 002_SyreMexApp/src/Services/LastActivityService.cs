@@ -54,17 +54,17 @@ public sealed class LastActivityService
         {
             LiveEventType.Follow => LastActivityKind.Follower,
             LiveEventType.Gift when liveEvent.IsFinal => LastActivityKind.Gifter,
-            LiveEventType.RoomUserSeq or LiveEventType.Like => LastActivityKind.Like,
+            LiveEventType.TapBatch or LiveEventType.Like => LastActivityKind.Like,
             LiveEventType.Share => LastActivityKind.Share,
-            LiveEventType.Comment => LastActivityKind.Chatter,
-            LiveEventType.Subscription or LiveEventType.SubscribersAdded => LastActivityKind.Subscriber,
+            LiveEventType.Chat => LastActivityKind.Chatter,
+            LiveEventType.Subscription or LiveEventType.SubscriptionGift => LastActivityKind.Subscriber,
             _ => LastActivityKind.Follower
         };
         // The switch above falls back to Follower for unsupported types, so this separate check
         // decides acceptance; both lists must stay in sync. A Gift counts only once IsFinal is
         // set.
-        return liveEvent.Type is LiveEventType.Follow or LiveEventType.RoomUserSeq or LiveEventType.Like
-            or LiveEventType.Share or LiveEventType.Comment or LiveEventType.Subscription or LiveEventType.SubscribersAdded
+        return liveEvent.Type is LiveEventType.Follow or LiveEventType.TapBatch or LiveEventType.Like
+            or LiveEventType.Share or LiveEventType.Chat or LiveEventType.Subscription or LiveEventType.SubscriptionGift
             || liveEvent.Type == LiveEventType.Gift && liveEvent.IsFinal;
     }
 }

@@ -78,7 +78,7 @@ public sealed class LiveEventRouter
         "Share" => e.Type == LiveEventType.Share && PassCooldown(a, e),
         "Subscription" => e.Type == LiveEventType.Subscription,
         "SubscriptionGift" => e.Type == LiveEventType.SubscriptionGift,
-        "Reward" => e.Type == LiveEventType.ChannelReward && string.Equals(a.EventId, e.TriggerKey, StringComparison.CurrentCultureIgnoreCase),
+        "Reward" => e.Type == LiveEventType.Reward && string.Equals(a.EventId, e.TriggerKey, StringComparison.CurrentCultureIgnoreCase),
         _ => false
     };
 

@@ -227,6 +227,25 @@ public sealed partial class PvZAlmanacIconService
         }
     }
 
+    /// <summary>
+    /// A file counts as PNG when it starts with the eight-byte PNG signature; an unreadable file
+    /// does not.
+    /// </summary>
+    private static bool IsValidPng(string path)
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            Span<byte> header = stackalloc byte[8];
+            return stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) == header.Length
+                && header.SequenceEqual(PngSignature);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
     private static string FindProjectRoot() => AccountProfileStorage.FindProjectRoot();
 
     [GeneratedRegex("^(?:plant|zombie)_type_[0-9]+\\.png$", RegexOptions.CultureInvariant)]

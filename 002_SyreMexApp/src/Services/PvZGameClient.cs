@@ -86,6 +86,55 @@ public sealed partial class PvZGameClient : IGameConnectorClient, IDisposable
     public async Task<GameDeliveryResult> DeliverAsync(AssignmentCommandItem command, NormalizedLiveEvent? liveEvent = null, CancellationToken cancellationToken = default)
         => await DeliverQueuedAsync(command, Guid.NewGuid().ToString("D"), liveEvent, cancellationToken);
 
+    /// <summary>
+    /// A live event goes to /live-event, which runs any catalog action directly. Without one the
+    /// command goes to /event; catalog plants, zombies and mowers are then armed for this one
+    /// execution first and disarmed afterwards. An unsettled answer is polled under requestId.
+    /// </summary>
+    public async Task<GameDeliveryResult> DeliverQueuedAsync(AssignmentCommandItem command, string requestId, NormalizedLiveEvent? liveEvent = null, CancellationToken cancellationToken = default)
+    {
+        var itemKey = TranslateItemKey(command);
+        string? armedKind = null;
+        try
+        {
+            if (liveEvent is null && (IsMowerAction(itemKey) || command.Category is "Planta" or "Zombi"))
+            {
+                var kind = IsMowerAction(itemKey) ? "mower" : command.Category == "Zombi" ? "zombie" : "plant";
+                var armed = await ArmAsync(kind, itemKey, cancellationToken);
+                if (!armed.Success) return armed;
+                armedKind = kind;
+            }
+
+            var body = new Dictionary<string, object?>
+            {
+                ["event"] = "gift",
+                ["user"] = liveEvent?.DisplayName ?? string.Empty,
+                ["uniqueid"] = liveEvent?.AvatarUri?.ToString() ?? string.Empty,
+                ["gift"] = TechnicalName(command, itemKey),
+                ["item_key"] = itemKey,
+                ["count"] = 1,
+                ["coins"] = Math.Clamp(liveEvent?.Coins ?? 0, 0, 1_000_000),
+                ["source"] = "live_gifts_connector",
+                ["request_id"] = requestId
+            };
+            using var response = await _http.PostAsJsonAsync(new Uri(_baseUri, liveEvent is null ? "event" : "live-event"), body, cancellationToken);
+            var result = Classify(response.StatusCode, await ReadJsonAsync(response, cancellationToken));
+            return result.Unknown ? await PollResultAsync(requestId, result, cancellationToken) : result;
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return await PollResultAsync(requestId, new GameDeliveryResult(false, true, null, "timeout", "El conector no respondió antes del límite de tiempo."), cancellationToken);
+        }
+        catch (HttpRequestException exception)
+        {
+            return new GameDeliveryResult(false, false, null, "connection_error", "No se pudo conectar: " + exception.Message);
+        }
+        finally
+        {
+            if (armedKind is not null) await DisarmAsync(armedKind, CancellationToken.None);
+        }
+    }
+
     private async Task<GameDeliveryResult> ArmAsync(string kind, string itemKey, CancellationToken cancellationToken)
     {
         // The kind picks both the confirmation phrase and, below, the mode the connector must echo

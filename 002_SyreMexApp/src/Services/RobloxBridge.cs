@@ -223,8 +223,7 @@ public sealed class RobloxBridge : IDisposable
         return new ConnectorHealth(
             true, null, "connected",
             null,
-            $"Servidor de Roblox conectado · {Roster.InsideCount} en la pista · {Roster.WaitingCount} en cola.",
-            RequiresApproval: true, EnabledForPublicLive: true);
+            $"Servidor de Roblox conectado · {Roster.InsideCount} en la pista · {Roster.WaitingCount} en cola.");
     }
     public string RegenerateToken()
     {

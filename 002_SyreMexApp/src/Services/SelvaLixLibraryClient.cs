@@ -28,7 +28,7 @@ public sealed class SelvaLixLibraryClient : IDisposable
         };
     }
 
-    public async Task<IReadOnlyList<CloudAssetItem>> ListAsync(string scope, string mediaType, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<CloudAssetItem>> ListAsync(string scope, string? mediaType = null, CancellationToken cancellationToken = default)
     {
         // A null, blank or "all" media type omits the filter entirely; other values are escaped
         // before going into the query.
@@ -46,7 +46,7 @@ public sealed class SelvaLixLibraryClient : IDisposable
         return payload?.Items ?? [];
     }
 
-    public async Task<CloudMediaPolicy> GetMediaPolicyAsync(CancellationToken cancellationToken)
+    public async Task<CloudMediaPolicy> GetMediaPolicyAsync(CancellationToken cancellationToken = default)
     {
         using var request = await AuthorizedAsync(HttpMethod.Get, "v1/media-policy", cancellationToken);
         using var response = await SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellationToken);
@@ -56,7 +56,7 @@ public sealed class SelvaLixLibraryClient : IDisposable
             ?? throw new InvalidOperationException("La API no devolvió la política de archivos multimedia.");
     }
 
-    public async Task<CloudAssetItem> UploadAsync(string scope, string filePath, string displayName, CancellationToken cancellationToken)
+    public async Task<CloudAssetItem> UploadAsync(string scope, string filePath, string displayName, CancellationToken cancellationToken = default)
     {
         EnsureScope(scope);
         // The file stream, form and parts must outlive the send; the using declarations dispose

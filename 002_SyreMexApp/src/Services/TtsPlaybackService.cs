@@ -121,7 +121,7 @@ public sealed class TtsPlaybackService : IAsyncDisposable
         if (liveEvent.Type == LiveEventType.Chat && TtsTextFilter.HasRepeatedWord(Sanitize(liveEvent.Message ?? string.Empty, settings))) return false;
 
         int quantity = Math.Max(1, liveEvent.Quantity);
-        if (liveEvent.Type is LiveEventType.Like or LiveEventType.LikeSummary)
+        if (liveEvent.Type is LiveEventType.Like or LiveEventType.TapBatch)
         {
             string groupingKey = ActorKey(liveEvent);
             lock (_gate)
@@ -135,7 +135,7 @@ public sealed class TtsPlaybackService : IAsyncDisposable
                 _likeRemainders[groupingKey] = combined % settings.LikeThreshold;
             }
         }
-        if (liveEvent.Type is LiveEventType.Follow or LiveEventType.Join or LiveEventType.Share or LiveEventType.Subscription or LiveEventType.VipSubscription)
+        if (liveEvent.Type is LiveEventType.Follow or LiveEventType.ViewerJoined or LiveEventType.Share or LiveEventType.Subscription or LiveEventType.SubscriptionGift)
         {
             string cooldownKey = $"{liveEvent.Type}:{ActorKey(liveEvent)}";
             lock (_gate)
@@ -491,9 +491,9 @@ public sealed class TtsPlaybackService : IAsyncDisposable
         LiveEventType.Chat => settings.Chat,
         LiveEventType.Follow => settings.Follow,
         LiveEventType.Share => settings.Share,
-        LiveEventType.Like or LiveEventType.LikeSummary => settings.Likes,
-        LiveEventType.Join => settings.ViewerJoined,
-        LiveEventType.Subscription or LiveEventType.VipSubscription => settings.Subscription,
+        LiveEventType.Like or LiveEventType.TapBatch => settings.Likes,
+        LiveEventType.ViewerJoined => settings.ViewerJoined,
+        LiveEventType.Subscription or LiveEventType.SubscriptionGift => settings.Subscription,
         _ => null
     };
     private static string ActorKey(NormalizedLiveEvent liveEvent) => !string.IsNullOrWhiteSpace(liveEvent.ActorSessionId) ? liveEvent.ActorSessionId! : liveEvent.DisplayName ?? "anonymous";
@@ -501,8 +501,8 @@ public sealed class TtsPlaybackService : IAsyncDisposable
     /// Gifts and subscriptions go first, then follows and shares, then chat, then likes, then
     /// everything else.
     /// </summary>
-    private static int Priority(LiveEventType type) => type switch { LiveEventType.Gift => 0, LiveEventType.Subscription or LiveEventType.VipSubscription => 0, LiveEventType.Follow or LiveEventType.Share => 1, LiveEventType.Chat => 2, LiveEventType.Like or LiveEventType.LikeSummary => 3, _ => 4 };
-    private static string SourceName(LiveEventType type) => type switch { LiveEventType.Gift => "Regalo", LiveEventType.Chat => "Chat", LiveEventType.Follow => "Seguidor", LiveEventType.Share => "Compartido", LiveEventType.Like or LiveEventType.LikeSummary => "Me gusta", LiveEventType.Join => "Entrada", _ => "Evento" };
+    private static int Priority(LiveEventType type) => type switch { LiveEventType.Gift => 0, LiveEventType.Subscription or LiveEventType.SubscriptionGift => 0, LiveEventType.Follow or LiveEventType.Share => 1, LiveEventType.Chat => 2, LiveEventType.Like or LiveEventType.TapBatch => 3, _ => 4 };
+    private static string SourceName(LiveEventType type) => type switch { LiveEventType.Gift => "Regalo", LiveEventType.Chat => "Chat", LiveEventType.Follow => "Seguidor", LiveEventType.Share => "Compartido", LiveEventType.Like or LiveEventType.TapBatch => "Me gusta", LiveEventType.ViewerJoined => "Entrada", _ => "Evento" };
     private void NotifyChanged() => SnapshotChanged?.Invoke(this, Snapshot());
 
     private sealed record QueuedSpeech(Guid Id, string Text, string Source, int Priority, long Sequence, DateTimeOffset EnqueuedAt, string? Speaker = null, string? VoiceOverride = null);

@@ -69,7 +69,7 @@ public sealed record TtsSettings
     public string BlockedWords { get; init; } = string.Empty;
 
     public TtsAudioCoordination AudioCoordination { get; init; } =
-        TtsAudioCoordination.DuckPlayer;
+        TtsAudioCoordination.Mix;
 
     /// <summary>
     /// Each access builds a new instance, so callers never share or mutate a common default.
@@ -109,7 +109,7 @@ public sealed record TtsSettings
                 typeof(TtsAudioCoordination),
                 AudioCoordination)
                     ? AudioCoordination
-                    : TtsAudioCoordination.DuckPlayer
+                    : TtsAudioCoordination.Mix
         };
     }
 }

@@ -1,0 +1,45 @@
+/*
+ * One JSON object per line, shared by the TikTok helper process's stdout and the Kick relay:
+ * {"kind":"status","state":"Connected"} carries a connection state and
+ * {"kind":"event","event":{...}} carries one NormalizedLiveEvent with camelCase field names and enum
+ * values written as their names. Readers take the kind first, then the state or the event.
+ */
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace SyreMex.Core.Live;
+
+public static class LiveEventJson
+{
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter() }
+    };
+
+    /// <summary>"status", "event", or an empty string when the line names no kind.</summary>
+    public static string Kind(JsonElement line) =>
+        line.ValueKind == JsonValueKind.Object && line.TryGetProperty("kind", out var kind) && kind.ValueKind == JsonValueKind.String
+            ? kind.GetString() ?? string.Empty
+            : string.Empty;
+
+    /// <summary>A missing or unknown state reads as Faulted.</summary>
+    public static LiveConnectionState Status(JsonElement line) =>
+        line.ValueKind == JsonValueKind.Object && line.TryGetProperty("state", out var state) && state.ValueKind == JsonValueKind.String
+            && Enum.TryParse<LiveConnectionState>(state.GetString(), true, out var parsed) && Enum.IsDefined(parsed)
+            ? parsed
+            : LiveConnectionState.Faulted;
+
+    /// <summary>
+    /// Null when the line has no "event" object; a field of the wrong type throws JsonException.
+    /// </summary>
+    public static NormalizedLiveEvent? Event(JsonElement line) =>
+        line.ValueKind == JsonValueKind.Object && line.TryGetProperty("event", out var value) && value.ValueKind == JsonValueKind.Object
+            ? value.Deserialize<NormalizedLiveEvent>(Options)
+            : null;
+
+    public static string StatusLine(LiveConnectionState state) =>
+        JsonSerializer.Serialize(new { kind = "status", state }, Options);
+
+    public static string EventLine(NormalizedLiveEvent liveEvent) =>
+        JsonSerializer.Serialize(new { kind = "event", @event = liveEvent }, Options);
+}
