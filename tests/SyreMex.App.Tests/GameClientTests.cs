@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
 using SelvaLix.ConnectorTests;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
@@ -53,5 +55,42 @@ public class GameClientTests
         Assert.True(life.Success, life.Message);
         var mask = await client.DeliverAsync(new AssignmentCommandItem("crash_mask_shield", "Máscara", "Acción", null, "🛡", null), Rose);
         Assert.Equal((false, 409), (mask.Success, mask.HttpStatus));
+    }
+
+    [Fact]
+    public async Task StrikersAndBBR2CommandsReachTheirConnectorsInFrontOfTheProcessStandIns()
+    {
+        using var http = new HttpClient();
+        using var dolphin = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Dolphin")) { RedirectStandardOutput = true })!;
+        using var game = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Game_x64")) { RedirectStandardOutput = true })!;
+        try
+        {
+            dolphin.StandardOutput.ReadLine();
+            game.StandardOutput.ReadLine();
+            var sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Game_x64"))));
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "profiles", "bbr2-standin.json"),
+                File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bbr2-standin.json")).Replace("SHA256", sha256));
+            using var strikers = GameConnectorClientFactory.Create(GameConnectorClientFactory.MarioStrikersGameKey,
+                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("StrikersConnector"), http));
+            using var bbr2 = GameConnectorClientFactory.Create(GameConnectorClientFactory.BBR2GameKey,
+                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("BBR2Connector"), http));
+
+            Assert.True((await ReadyAsync(strikers)).Ready);
+            var goal = await strikers.DeliverAsync(new AssignmentCommandItem("strikers_goal_for", "Gol", "Marcador", null, "⚽", null), Rose);
+            Assert.True(goal.Success, goal.Message);
+            var hammer = await strikers.DeliverAsync(new AssignmentCommandItem("strikers_item_hammer", "Martillo", "Ítem", null, "🔨", null), Rose);
+            Assert.Equal((false, 422), (hammer.Success, hammer.HttpStatus));
+
+            Assert.True((await ReadyAsync(bbr2)).Ready);
+            var rocket = await bbr2.DeliverAsync(new AssignmentCommandItem("give_rocket_p1", "Cohete", "Poder", null, "🚀", null), Rose);
+            Assert.True(rocket.Success, rocket.Message);
+            var occupied = await bbr2.DeliverAsync(new AssignmentCommandItem("give_rocket_p1", "Cohete", "Poder", null, "🚀", null), Rose);
+            Assert.Equal((false, "slot_occupied"), (occupied.Success, occupied.Status));
+        }
+        finally
+        {
+            dolphin.Kill();
+            game.Kill();
+        }
     }
 }
