@@ -56,7 +56,7 @@ public partial class AssignmentEditorWindow : Window
     {
         // The working copy, not the original, is passed as the reference, so the picker sees event
         // changes that have not been saved yet.
-        var dialog = new EventSelectionWindow(_usedGiftIds, allowMultipleGiftsPerEvent: false, referenceAssignment: _workingCopy)
+        var dialog = new EventSelectionWindow(_usedGiftIds, giftsOnly: false, current: _workingCopy)
         {
             Owner = this
         };

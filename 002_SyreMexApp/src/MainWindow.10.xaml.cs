@@ -87,7 +87,7 @@ public partial class MainWindow : Window
    // Only post-game assignments are persisted here; free-media settings were saved above, and the
    // alert panels are not saved by this method.
    if (postGameResult.RestoredCount > 0)
-    SaveState(showStatus: false);
+    SaveState(showError: false);
    if (restored > 0)
     SetActivityStatus($"Biblioteca sincronizada: {restored} recurso(s) recuperado(s) para esta PC");
    // This runs after the restored message, so when both counts are positive only the last status

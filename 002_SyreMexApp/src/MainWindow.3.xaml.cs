@@ -507,7 +507,7 @@ public partial class MainWindow : Window
     {
         // La última edición ya puede estar en memoria aunque el guardado
         // automático todavía no haya vencido su pequeña espera.
-        SaveState(logChanges: true);
+        SaveState(showError: true);
 
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
@@ -759,7 +759,7 @@ public partial class MainWindow : Window
                 // The handle is remembered and saved before connecting, so it persists even if the
                 // connection attempt fails.
                 RememberTikTokHandle(typed);
-                SaveState(logChanges: false);
+                SaveState(showError: false);
                 await ActiveBridge.ConnectAsync(typed, CancellationToken.None);
             }
         }

@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         if (!assignment.AlertEnabled && !assignment.SoundEnabled) return;
         // La prueba pausa el resto un instante para que siempre se vean ambas señales.
         if (assignment.AlertEnabled && liveEvent.ActorSessionId == "overlay-test" &&
-            _tts.Settings.AudioCoordination == AudioCoordinationMode.Concurrent)
+            _tts.Settings.AudioCoordination == TtsAudioCoordination.Mix)
             _tts.DeferFor(TimeSpan.FromMilliseconds(assignment.AlertDurationMs + 250));
         // Without an explicit command the first one is used. With no commands, the entity name is
         // shown.

@@ -482,7 +482,7 @@ public partial class MainWindow
 
         // The assignment being changed is excluded from the used gifts so it can keep its current
         // gift.
-        EventSelectionWindow selectionWindow = new(UsedGiftIds(assignment), initialAssignment: assignment)
+        EventSelectionWindow selectionWindow = new(UsedGiftIds(assignment), current: assignment)
         {
             Owner = this
         };
@@ -580,7 +580,7 @@ public partial class MainWindow
             return;
         }
 
-        SoundConfigurationWindow soundWindow = new(assignment, _cloudLibraryClient, _cloudMediaCache, isStreamerBioPage: false)
+        SoundConfigurationWindow soundWindow = new(assignment, _cloudLibraryClient, _cloudMediaCache)
         {
             Owner = this
         };
@@ -612,10 +612,8 @@ public partial class MainWindow
             _cloudLibraryClient,
             _cloudMediaCache,
             channel => _publicUrls.PublicGameAlertUrl(channel),
-            allowGameCommand: false,
-            maximumMediaItems: ActiveAccountLimits?.MediaPerAlert,
-            allowedAlertChannels: ActiveAccountLimits?.GameAlertChannels,
-            isStreamerBioPage: false)
+            maximumMedia: ActiveAccountLimits?.MediaPerAlert,
+            maximumChannels: ActiveAccountLimits?.GameAlertChannels)
         {
             Owner = this
         };

@@ -343,7 +343,7 @@ public partial class MainWindow
                 {
                     var command = battleExactRows is null
                         ? assignment.Commands[Random.Shared.Next(assignment.Commands.Count)]
-                        : battleExactRows[appearance - 1].Row;
+                        : battleExactRows[appearance - 1].Command;
                     // A collapsed row without a command falls back to a random command from the
                     // row, so a packet is never skipped.
                     if (command is null)
@@ -351,7 +351,7 @@ public partial class MainWindow
                         command = assignment.Commands[Random.Shared.Next(assignment.Commands.Count)];
                     }
                     // Un paquete colapsado representa YA «lote × repetición».
-                    var successCount = battleExactRows?[appearance - 1].Times ?? 1;
+                    var successCount = battleExactRows?[appearance - 1].Count ?? 1;
                     if (appearance > 1) dueAt = dueAt.AddMilliseconds(effectiveIntervalMs);
                     // Some BBR2 commands go around the shared queue and are sent directly at their
                     // due time. They always count as one success.
@@ -471,8 +471,8 @@ public partial class MainWindow
             {
                 return group.GameKey switch
                 {
-                    "bbr2" => await ApplyBBR2TrackPowerUpModeAsync(group, health, cancellationToken),
-                    "mario_strikers" => await ApplyStrikersItemModeAsync(group, health, cancellationToken),
+                    "bbr2" => await PrepareBBR2GroupAsync(group, cancellationToken, health),
+                    "mario_strikers" => await PrepareStrikersGroupAsync(group, cancellationToken, health),
                     _ => health
                 };
             }
@@ -485,7 +485,7 @@ public partial class MainWindow
         {
             SetActivityStatus("Iniciando StrikersConnector…");
             var started = await _strikersConnectorProcess.EnsureStartedAsync(group.ConnectorBaseUrl, cancellationToken);
-            return started.Ready ? await ApplyStrikersItemModeAsync(group, started, cancellationToken) : started;
+            return started.Ready ? await PrepareStrikersGroupAsync(group, cancellationToken, started) : started;
         }
         if (group.GameKey == "crash_bandicoot")
         {
@@ -517,64 +517,8 @@ public partial class MainWindow
         var bbr2 = await _bbr2ConnectorProcess.EnsureStartedAsync(
             group.DirectoryPath, group.ConnectorBaseUrl, cancellationToken);
         return bbr2.Ready
-            ? await ApplyBBR2TrackPowerUpModeAsync(group, bbr2, cancellationToken)
+            ? await PrepareBBR2GroupAsync(group, cancellationToken, bbr2)
             : bbr2;
-    }
-
-    /// <summary>
-    /// If the bridge does not confirm the mode, the health result becomes not Ready while keeping
-    /// the port and boot id. Callers then refuse to start. On success, Version shows the mode and
-    /// its epoch.
-    /// </summary>
-    private static async Task<ConnectorHealth> ApplyStrikersItemModeAsync(
-        GroupListItem group,
-        ConnectorHealth health,
-        CancellationToken cancellationToken)
-    {
-        using var client = new StrikersGameClient(group.ConnectorBaseUrl);
-        var result = await client.SetItemModeAsync(group.StrikersUseOwnItems, cancellationToken);
-        if (!result.Success)
-        {
-            return new ConnectorHealth(
-                false,
-                health.Port,
-                null,
-                health.BootId,
-                $"El puente no confirmó el modo de ítems: {result.Message}",
-                null,
-                null);
-        }
-        return health with
-        {
-            Version = result.Snapshot is { } snapshot ? $"{snapshot.Mode} ({snapshot.Epoch})" : health.Version
-        };
-    }
-
-    private static async Task<ConnectorHealth> ApplyBBR2TrackPowerUpModeAsync(
-        GroupListItem group,
-        ConnectorHealth health,
-        CancellationToken cancellationToken)
-    {
-        using var client = new BBR2GameClient(group.ConnectorBaseUrl);
-        var result = await client.SetOriginalTrackItemsAsync(
-            group.Bbr2UseOriginalTrackItems,
-            cancellationToken);
-        if (result.Success)
-        {
-            var version = result.Snapshot is { } snapshot
-                ? $"{snapshot.Mode} ({snapshot.Epoch})"
-                : health.Version;
-            return health with { Version = version };
-        }
-
-        return new ConnectorHealth(
-            false,
-            health.Port,
-            null,
-            health.BootId,
-            $"El puente no confirmó el modo de ítems: {result.Message}",
-            null,
-            null);
     }
 
     private void DeleteAssignmentButton_Click(object sender, RoutedEventArgs e)
@@ -617,7 +561,7 @@ public partial class MainWindow
         // The platform is set before the top bar and bridge state are refreshed, so ActiveBridge
         // points at the saved platform.
         ActiveLivePlatform.Current = loaded.Platform;
-        PlatformComboBox.SelectedIndex = ActiveLivePlatform.Current == LivePlatform.YouTube ? 1 : 0;
+        PlatformComboBox.SelectedIndex = ActiveLivePlatform.Current == LivePlatform.Kick ? 1 : 0;
         ApplyPlatformToTopBar();
         LiveBridge_StateChanged(this, ActiveBridge.State);
 

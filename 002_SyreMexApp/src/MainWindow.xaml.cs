@@ -21,8 +21,8 @@ public partial class MainWindow : Window
     /// </summary>
     private const int BBR2QueueWarningThreshold = 100;
     private const int BBR2QueueCriticalThreshold = 500;
-    private readonly KickEventBridge _kickBridge = new();
-    private readonly TtsPlaybackService _tts = new();
+    private readonly KickEventBridge _kickBridge;
+    private readonly TtsPlaybackService _tts;
     private DispatcherTimer? _liveRankingTimer;
     private bool _skipSaveOnClose;
     /// <summary>

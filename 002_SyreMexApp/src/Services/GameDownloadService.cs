@@ -126,7 +126,7 @@ public static class GameDownloadService
 
     public static async Task<GameDownloadManifest?> FetchManifestAsync(
         string gameKey,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
         // The Unix-seconds query parameter makes each request URL distinct, so a cached copy of
@@ -141,7 +141,7 @@ public static class GameDownloadService
         string gameKey,
         GameDownloadManifest manifest,
         IProgress<double> progress,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var game = Find(gameKey)
             ?? throw new InvalidOperationException($"{gameKey} no es un juego descargable.");
