@@ -230,7 +230,6 @@ public partial class MainWindow : Window
             _crashConnectorProcess.Dispose();
             _strikersConnectorProcess.Dispose();
             _pcsxReduxLauncher.Dispose();
-            MediaLibraryPanel.Dispose();
             _accountAccess?.Dispose();
             _cloudLibraryClient?.Dispose();
             if (_managedTunnel is not null)
@@ -436,7 +435,7 @@ public partial class MainWindow : Window
             if (ActiveLivePlatform.Current == LivePlatform.Kick)
                 await RefreshKickLinkAsync();
             await RefreshRobloxMusicAsync();
-            await MediaLibraryPanel.OnAuthenticationChangedAsync();
+            MediaLibraryPanel.OnAuthenticationChanged();
             await RestoreCloudMediaReferencesAsync();
         }
 

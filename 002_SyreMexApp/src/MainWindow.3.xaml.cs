@@ -483,7 +483,7 @@ public partial class MainWindow : Window
                 logoutError = exception;
             }
 
-            await MediaLibraryPanel.OnAuthenticationChangedAsync();
+            MediaLibraryPanel.OnAuthenticationChanged();
         }
         finally
         {

@@ -460,6 +460,9 @@ public partial class MainWindow : Window
         SetActivityStatus($"Grupo duplicado: {copy.Name} · {assignments.Count} asignación(es)"); SaveState(true);
     }
 
+    /// <summary>The public hostname that Roblox servers pair with, once the public address answers.</summary>
+    private string? PublicHost() => _publicUrls.IsReady ? _publicUrls.Hostname : null;
+
     private void OpenGroupButton_Click(object sender, RoutedEventArgs e) { if (sender is Button { Tag: GroupListItem group }) OpenGroup(group); }
 
     private void ConfigureGameButton_Click(object sender, RoutedEventArgs e)

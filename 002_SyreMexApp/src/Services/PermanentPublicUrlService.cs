@@ -33,6 +33,9 @@ public sealed class PermanentPublicUrlService : IAsyncDisposable
 
     public string Status => Volatile.Read(ref _state).Message;
 
+    /// <summary>The public hostname while one is known, without scheme or path.</summary>
+    public string? Hostname => Volatile.Read(ref _hostname);
+
     /// <summary>
     /// The public pages use the scheme of the cloud API: https in production, http against a local
     /// development API.
