@@ -131,6 +131,8 @@ public sealed class PermanentPublicUrlService : IAsyncDisposable
 
     public string PublicFreeMediaUrl() => Url("layers/media");
 
+    public string PublicTtsUrl() => Url("layers/tts");
+
     public string PublicRobloxParkUrl() => Url("park/roblox");
 
     public string PublicRobloxRaceLayerUrl(string key) => Url("layers/race/" + key);
