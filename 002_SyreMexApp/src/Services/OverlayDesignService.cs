@@ -30,6 +30,19 @@ public sealed class OverlayDesignService
         }
     }
 
+    /// <summary>Keeps the group's design as its last one, beside the other groups' designs.</summary>
+    public void SaveLast(Guid groupId, OverlayDesign design)
+    {
+        Dictionary<Guid, OverlayDesign> designs = [];
+        if (File.Exists(DesignsPath))
+            designs = JsonSerializer.Deserialize<Dictionary<Guid, OverlayDesign>>(File.ReadAllText(DesignsPath), JsonOptions) ?? [];
+        designs[groupId] = design;
+        Directory.CreateDirectory(Path.GetDirectoryName(DesignsPath)!);
+        var temporary = DesignsPath + ".tmp";
+        File.WriteAllText(temporary, JsonSerializer.Serialize(designs, new JsonSerializerOptions { WriteIndented = true }));
+        File.Move(temporary, DesignsPath, overwrite: true);
+    }
+
     /// <summary>
     /// The whole overlay is "{group}.png"; numbered plates are "{group}-{part}.png". The file may
     /// not exist yet.

@@ -133,6 +133,8 @@ public sealed class PermanentPublicUrlService : IAsyncDisposable
 
     public string PublicTtsUrl() => Url("layers/tts");
 
+    public string PublicOverlayUrl(Guid groupId) => Url($"layers/overlay/{groupId:D}");
+
     public string PublicRobloxParkUrl() => Url("park/roblox");
 
     public string PublicRobloxRaceLayerUrl(string key) => Url("layers/race/" + key);
