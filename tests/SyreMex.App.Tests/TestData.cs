@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
 
+// The overlay server listens on its one fixed loopback port, so the tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SyreMex.App.Tests;
 
 internal static class TestData
