@@ -72,5 +72,24 @@ public class AccountTests
         Assert.Equal("limited", AccountEntitlementPolicy.Evaluate("user", "full", null, until).EffectivePlan);
     }
 
+    [Fact]
+    public void DeviceIdentityIsKeptInTheSecureStoreAndAMalformedOneIsReplaced()
+    {
+        var store = new SecureLocalStore();
+        var device = new DeviceIdentityService();
+        Assert.Equal(device.DeviceId, store.Read<StoredDevice>("device.dat")?.DeviceId);
+        Assert.Matches("^[A-Za-z0-9_-]{43}$", device.DeviceId);
+
+        store.Write("device.dat", new StoredDevice("not/a+valid id"));
+        var replaced = new DeviceIdentityService().DeviceId;
+
+        Assert.Matches("^[A-Za-z0-9_-]{43}$", replaced);
+        Assert.NotEqual(device.DeviceId, replaced);
+        Assert.Equal(replaced, store.Read<StoredDevice>("device.dat")?.DeviceId);
+        Assert.Equal(replaced, new DeviceIdentityService().DeviceId);
+    }
+
+    private sealed record StoredDevice(string DeviceId);
+
     private static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using SelvaLix.ConnectorTests;
@@ -91,6 +92,115 @@ public class GameClientTests
         {
             dolphin.Kill();
             game.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task CrashProcessServiceStartsTheConnectorThisRepoBuildsAndStopsIt()
+    {
+        // The service looks for CrashConnector.exe in 003's build output; on Linux the built apphost has no extension.
+        var output = Path.GetDirectoryName(Directory.GetFiles(Path.Combine(AccountProfileStorage.FindProjectRoot(),
+            "003_SelvaLixCrashConnector", "bin"), "CrashConnector.dll", SearchOption.AllDirectories).First())!;
+        File.Copy(Path.Combine(output, "CrashConnector"), Path.Combine(output, "CrashConnector.exe"), overwrite: true);
+        var url = $"http://127.0.0.1:{ConnectorTestHost.FreePort()}";
+        using var service = new CrashConnectorProcessService();
+
+        var health = await service.EnsureStartedAsync(url);
+        Assert.True(service.OwnsRunningProcess, health.Message);
+        Assert.Equal(CrashConnectorProcessService.RequiredConnectorVersion, health.Version);
+        Assert.NotNull(health.Mode);
+
+        service.StopOwnedProcess();
+        Assert.False(service.OwnsRunningProcess);
+        using var client = new CrashGameClient(url);
+        Assert.Null((await client.CheckHealthAsync()).Mode);
+    }
+
+    private sealed class ScriptedHandler(Func<HttpRequestMessage, int, (int Code, string Body)> answer) : HttpMessageHandler
+    {
+        public List<string> Requests { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request.Method + " " + request.RequestUri!.AbsolutePath);
+            var (code, body) = answer(request, Requests.Count);
+            return Task.FromResult(new HttpResponseMessage((HttpStatusCode)code) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
+        }
+    }
+
+    [Fact]
+    public async Task PvZPollsAnUnsettledDeliveryUnderItsRequestIdAndPassesRejectionsOn()
+    {
+        var sun = new AssignmentCommandItem("pvz_add_sun_25", "Sol", "Recurso", null, "☀", null);
+        const string InProgress = """{"ok":true,"status":"in_progress","delivery":"delivery_unknown"}""";
+        var id = Guid.NewGuid().ToString("D");
+
+        // 202 from /live-event, then the result is not recorded yet (404), then confirmed.
+        var settles = new ScriptedHandler((_, n) => n switch
+        {
+            1 => (202, InProgress),
+            2 => (404, """{"ok":false,"status":"not_found","delivery":"delivery_not_attempted"}"""),
+            _ => (200, """{"ok":true,"status":"executed","delivery":"delivery_confirmed"}""")
+        });
+        using (var client = new PvZGameClient("http://127.0.0.1:5010", settles))
+        {
+            var result = await client.DeliverQueuedAsync(sun, id, Rose);
+            Assert.Equal((true, false, "executed"), (result.Success, result.Unknown, result.Status));
+            Assert.Equal(["POST /live-event", $"GET /result/{id}", $"GET /result/{id}"], settles.Requests);
+        }
+
+        // Still in progress after the bounded polls: the delivery stays unknown, so the queue keeps it.
+        var never = new ScriptedHandler((_, _) => (202, InProgress));
+        using (var client = new PvZGameClient("http://127.0.0.1:5010", never))
+        {
+            var result = await client.DeliverQueuedAsync(sun, id, Rose);
+            Assert.Equal((false, true, "in_progress"), (result.Success, result.Unknown, result.Status));
+            Assert.Equal(4, never.Requests.Count);
+        }
+
+        // A rejection is settled at once and keeps the mod's status name.
+        var full = new ScriptedHandler((_, _) => (429, """{"ok":false,"accepted":false,"status":"queue_full","executed":false,"delivery":"delivery_rejected"}"""));
+        using (var client = new PvZGameClient("http://127.0.0.1:5010", full))
+        {
+            var result = await client.DeliverQueuedAsync(sun, id, Rose);
+            Assert.Equal((false, false, 429, "queue_full"), (result.Success, result.Unknown, result.HttpStatus, result.Status));
+            Assert.Single(full.Requests);
+        }
+    }
+
+    [Fact]
+    public async Task ConnectorClientsConfirmOnlyExecutedAndTellOtherServicesAndLostConnectorsApart()
+    {
+        var command = new AssignmentCommandItem("give_rocket_p1", "Cohete", "Poder", null, "🚀", null);
+        var closed = $"http://127.0.0.1:{ConnectorTestHost.FreePort()}";
+        foreach (var (key, make) in new (string, Func<HttpMessageHandler, IGameConnectorClient>)[]
+        {
+            (GameConnectorClientFactory.CrashBandicootGameKey, h => new CrashGameClient("http://127.0.0.1:5030", h)),
+            (GameConnectorClientFactory.MarioStrikersGameKey, h => new StrikersGameClient("http://127.0.0.1:5050", h)),
+            (GameConnectorClientFactory.BBR2GameKey, h => new BBR2GameClient("http://127.0.0.1:5020", h))
+        })
+        {
+            // Another local service on the port has no Mode, so the process services start their own connector.
+            using (var other = make(new ScriptedHandler((_, _) => (200, """{"ok":true,"service":"pvz-fusion-connector","game_ready":true}"""))))
+            {
+                var health = await other.CheckHealthAsync();
+                Assert.Equal((false, (string?)null, (int?)200), (health.Ready, health.Mode, health.HttpStatus));
+            }
+
+            // A 200 with ok but a status other than executed is not a confirmation; a body that is no JSON is invalid_response.
+            using (var notExecuted = make(new ScriptedHandler((_, n) => n == 1 ? (200, """{"ok":true,"status":"queued","message":"m"}""") : (500, "boom"))))
+            {
+                var queued = await notExecuted.DeliverAsync(command, Rose);
+                Assert.Equal((false, false, "queued"), (queued.Success, queued.Unknown, queued.Status));
+                var broken = await notExecuted.DeliverAsync(command, Rose);
+                Assert.Equal((false, false, 500, "invalid_response"), (broken.Success, broken.Unknown, broken.HttpStatus, broken.Status));
+            }
+
+            // A connector that is gone leaves the outcome unknown as connection_error (the BBR2 queue keeps it).
+            using var lost = GameConnectorClientFactory.Create(key, closed);
+            var gone = await lost.DeliverAsync(command, Rose);
+            Assert.Equal((false, true, "connection_error"), (gone.Success, gone.Unknown, gone.Status));
+            Assert.Null((await lost.CheckHealthAsync()).Mode);
         }
     }
 }

@@ -28,4 +28,38 @@ public class LiveEventTests
         Assert.Equal((2, 10, "ana"), (gift.Quantity, gift.Coins, gift.UserHandle));
         Assert.Same(rose, Assert.Single(new LiveEventRouter().Match(gift, [rose, lion, coins])));
     }
+
+    [Fact]
+    public void TheRouterFiresOnlyFinalEventsOnceFollowsOncePerViewerKeepsChatCooldownsAndRanksLikeThresholds()
+    {
+        var router = new LiveEventRouter();
+        var follow = new AssignmentListItem { EventType = "Follow" };
+        var chat = new AssignmentListItem { EventType = "Chat", ChatMessage = " HOLA ", CooldownSeconds = 5 };
+        var small = new AssignmentListItem { EventType = "Like", LikeThreshold = 10 };
+        var big = new AssignmentListItem { EventType = "Like", LikeThreshold = 30 };
+        var at = DateTimeOffset.UnixEpoch;
+        NormalizedLiveEvent Event(LiveEventType type, string viewer, int seconds, int quantity = 1, string? message = null, bool isFinal = true) =>
+            new(Guid.NewGuid(), type, "", quantity, 0, isFinal, viewer, viewer, null!, message, at.AddSeconds(seconds));
+
+        Assert.Empty(router.Match(Event(LiveEventType.Follow, "ana", 0, isFinal: false), [follow]));
+        Assert.Single(router.Match(Event(LiveEventType.Follow, "ana", 0), [follow]));
+        Assert.Empty(router.Match(Event(LiveEventType.Follow, "ana", 1), [follow]));
+        Assert.Single(router.Match(Event(LiveEventType.Follow, "beto", 1), [follow]));
+        router.Forget(follow.Id);
+        Assert.Single(router.Match(Event(LiveEventType.Follow, "ana", 2), [follow]));
+
+        Assert.Single(router.Match(Event(LiveEventType.Chat, "ana", 0, message: "hola"), [chat]));
+        Assert.Empty(router.Match(Event(LiveEventType.Chat, "ana", 4, message: "hola"), [chat]));
+        Assert.Single(router.Match(Event(LiveEventType.Chat, "beto", 4, message: "Hola"), [chat]));
+        Assert.Empty(router.Match(Event(LiveEventType.Chat, "ana", 5, message: "!hola"), [chat]));
+        Assert.Single(router.Match(Event(LiveEventType.Chat, "ana", 5, message: "hola"), [chat]));
+
+        // 35 likes: the bigger threshold first, then the smaller one once per 10; the rest carries over.
+        Assert.Equal([big, small, small, small], router.Match(Event(LiveEventType.Like, "ana", 0, 35), [small, big]));
+        Assert.Empty(router.Match(Event(LiveEventType.Like, "ana", 1, 3), [small, big]));
+        Assert.Equal(30, router.LikeTotal(small, "ana", 2, 3));
+        router.ResetSession();
+        Assert.Empty(router.Match(Event(LiveEventType.Like, "ana", 2, 5), [small, big]));
+        Assert.Single(router.Match(Event(LiveEventType.Follow, "ana", 3), [follow]));
+    }
 }

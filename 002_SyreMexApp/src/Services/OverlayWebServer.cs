@@ -181,7 +181,7 @@ public sealed class OverlayWebServer : IAsyncDisposable
                 return Results.Json(new ChallengeStateSnapshot(Interlocked.Read(ref _challengeVersion), _challenge));
             });
             app.MapPost("/challenges/complete/{id:guid}", CompleteChallenge);
-            app.MapPost("/kick/events", ReceiveKickEventAsync);
+            app.MapPost("/kick/events", (Func<HttpContext, Task<IResult>>)ReceiveKickEventAsync);
             app.MapGet("/layers/{kind}", ServeLeaderboard);
             app.MapGet("/assets/ranking-crown.png", ServeRankingCrown);
             app.MapGet("/assets/test-avatar.svg", () => Results.Content(TestAvatarSvg, "image/svg+xml"));
@@ -234,7 +234,8 @@ public sealed class OverlayWebServer : IAsyncDisposable
             app.MapPost("/tts/complete/{id:guid}", CompleteTtsPlayback);
             RobloxBridgeEndpoints.Map(app, () => Volatile.Read(ref _robloxBridge));
             app.MapGet("/layers/roblox", () => Results.Content(RobloxParkHtml, "text/html"));
-            app.MapGet("/park/roblox", ServeRobloxParkAsync);
+            // A bare method group here would bind as a RequestDelegate and drop the returned result.
+            app.MapGet("/park/roblox", (Func<HttpContext, Task<IResult>>)ServeRobloxParkAsync);
             RobloxRaceLayerEndpoints.Map(app, () => Volatile.Read(ref _robloxBridge));
             RobloxBattleLayerEndpoints.Map(app, () => Volatile.Read(ref _robloxBridge));
             await app.StartAsync();

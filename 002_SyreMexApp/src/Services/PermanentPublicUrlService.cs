@@ -135,7 +135,7 @@ public sealed class PermanentPublicUrlService : IAsyncDisposable
 
     public string PublicOverlayUrl(Guid groupId) => Url($"layers/overlay/{groupId:D}");
 
-    public string PublicRobloxParkUrl() => Url("park/roblox");
+    public string PublicRobloxParkUrl() => Url("layers/roblox");
 
     public string PublicRobloxRaceLayerUrl(string key) => Url("layers/race/" + key);
 
