@@ -30,6 +30,31 @@ public class LiveEventTests
     }
 
     [Fact]
+    public async Task KickNeedsASignInAndItsRelayTakesOnlyPostsWithTheLinkSecret()
+    {
+        await using var server = new OverlayWebServer();
+        await server.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(OverlayWebServer.Url) };
+        await using var kick = new KickEventBridge(server, () => null);
+        var states = new List<LiveConnectionState>();
+        kick.StateChanged += (_, state) => states.Add(state);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => kick.ConnectAsync("streamer", default));
+        Assert.Equal([LiveConnectionState.NotLinked], states);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.PostAsync("kick/events", new StringContent("{}"))).StatusCode);
+
+        // Once linked, the bridge hands the server the relay secret that the link returned.
+        var lines = new List<string>();
+        server.KickEventReceived += (_, line) => lines.Add(line);
+        server.ConfigureKickRelay("secret");
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.PostAsync("kick/events", new StringContent("{}"))).StatusCode);
+        using var relayed = new HttpRequestMessage(HttpMethod.Post, "kick/events") { Content = new StringContent("{\"kind\":\"event\"}") };
+        relayed.Headers.Add("x-dlg-relay", "secret");
+        Assert.Equal(System.Net.HttpStatusCode.OK, (await http.SendAsync(relayed)).StatusCode);
+        Assert.Equal(["{\"kind\":\"event\"}"], lines);
+    }
+
+    [Fact]
     public void TheRouterFiresOnlyFinalEventsOnceFollowsOncePerViewerKeepsChatCooldownsAndRanksLikeThresholds()
     {
         var router = new LiveEventRouter();

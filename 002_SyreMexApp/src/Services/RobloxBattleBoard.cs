@@ -160,12 +160,12 @@ public sealed class RobloxBattleBoard
         return result;
     }
 
-    private static RobloxRaceFeedPerson Person(Dictionary<long, string> names, long userId) =>
+    internal static RobloxRaceFeedPerson Person(Dictionary<long, string> names, long userId) =>
         new(userId, names.TryGetValue(userId, out var name) ? name : "Invitado");
 
-    private static RobloxRaceFeedPerson[] Targets(Dictionary<long, string> names, JsonElement item)
+    internal static RobloxRaceFeedPerson[] Targets(Dictionary<long, string> names, JsonElement item, string property = "targets")
     {
-        if (!item.TryGetProperty("targets", out var targets) || targets.ValueKind != JsonValueKind.Array)
+        if (!item.TryGetProperty(property, out var targets) || targets.ValueKind != JsonValueKind.Array)
             return [];
 
         var result = new List<RobloxRaceFeedPerson>();
@@ -191,7 +191,7 @@ public sealed class RobloxBattleBoard
     /// <summary>
     /// Blank or whitespace-only names fall back to the guest label, and captured names are trimmed.
     /// </summary>
-    private static string DisplayName(string? name) =>
+    internal static string DisplayName(string? name) =>
         string.IsNullOrWhiteSpace(name) ? "Invitado" : name.Trim();
 
     private static string? Text(JsonElement item, string property) =>

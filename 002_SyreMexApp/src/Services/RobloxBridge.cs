@@ -868,20 +868,24 @@ public sealed class RobloxBridge : IDisposable
         return settings;
     }
 
-    private static void SaveSettings(string folder, RobloxBridgeSettings settings)
+    private static void SaveSettings(string folder, RobloxBridgeSettings settings) =>
+        SaveJson(folder, SettingsFileName, settings);
+
+    /// <summary>Writes one of the bridge's files (settings, race records, viewer links) in the account folder.</summary>
+    internal static void SaveJson<T>(string folder, string fileName, T value)
     {
         try
         {
             Directory.CreateDirectory(folder);
-            var path = Path.Combine(folder, SettingsFileName);
+            var path = Path.Combine(folder, fileName);
             // Writing to a .tmp file and then moving it over the target means a failed write never
-            // leaves a half-written bridge.json.
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(settings, JsonOptions));
+            // leaves a half-written file.
+            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, JsonOptions));
             File.Move(path + ".tmp", path, true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // Sin disco escribible los ajustes siguen valiendo en memoria.
+            // Sin disco escribible los datos siguen valiendo en memoria.
         }
     }
 

@@ -12,7 +12,6 @@ public sealed class RobloxRaceBoard
 {
     public const string FileName = "race.json";
     private const int KeptFeed = 30;
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     private readonly object _gate = new();
     private readonly List<RobloxRaceFeedItem> _feed = new();
@@ -34,7 +33,7 @@ public sealed class RobloxRaceBoard
         {
             var path = folder is null ? null : Path.Combine(folder, FileName);
             if (path is not null && File.Exists(path))
-                stored = JsonSerializer.Deserialize<StoredRace>(File.ReadAllText(path), JsonOptions);
+                stored = JsonSerializer.Deserialize<StoredRace>(File.ReadAllText(path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -101,9 +100,9 @@ public sealed class RobloxRaceBoard
                     continue;
 
                 var actor = UserId(item, "roblox_user_id") is { } actorId
-                    ? Person(names, actorId)
+                    ? RobloxBattleBoard.Person(names, actorId)
                     : new RobloxRaceFeedPerson(null, "");
-                AddLocked(kind, actor, People(names, item, "targets"), People(names, item, "blocked"), now);
+                AddLocked(kind, actor, RobloxBattleBoard.Targets(names, item), RobloxBattleBoard.Targets(names, item, "blocked"), now);
             }
         }
     }
@@ -112,7 +111,7 @@ public sealed class RobloxRaceBoard
     public void AddJoin(long userId, string name, DateTimeOffset now)
     {
         lock (_gate)
-            AddLocked(RobloxBridge.RaceJoinActionKey, new RobloxRaceFeedPerson(userId, DisplayName(name)), [], [], now);
+            AddLocked(RobloxBridge.RaceJoinActionKey, new RobloxRaceFeedPerson(userId, RobloxBattleBoard.DisplayName(name)), [], [], now);
 
         Interlocked.Increment(ref _version);
     }
@@ -130,7 +129,7 @@ public sealed class RobloxRaceBoard
         {
             var first = rows[0];
             if (first.Time is { } winnerTime)
-                _lastWinner = new RobloxRaceWinnerCard(result.Race, first.UserId, DisplayName(first.Name), winnerTime, now);
+                _lastWinner = new RobloxRaceWinnerCard(result.Race, first.UserId, RobloxBattleBoard.DisplayName(first.Name), winnerTime, now);
 
             var changed = false;
             foreach (var entry in rows)
@@ -141,7 +140,7 @@ public sealed class RobloxRaceBoard
                 if (_records.TryGetValue(id, out var best) && best.Time <= time)
                     continue;
 
-                _records[id] = new RobloxRaceRecord(id, DisplayName(entry.Name), time, now);
+                _records[id] = new RobloxRaceRecord(id, RobloxBattleBoard.DisplayName(entry.Name), time, now);
                 changed = true;
             }
 
@@ -223,21 +222,8 @@ public sealed class RobloxRaceBoard
 
     private void SaveLocked()
     {
-        if (_folder is null)
-            return;
-
-        try
-        {
-            Directory.CreateDirectory(_folder);
-            var path = Path.Combine(_folder, FileName);
-            var stored = new StoredRace(_records.Values.ToArray(), _track);
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(stored, JsonOptions));
-            File.Move(path + ".tmp", path, true);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // Sin disco escribible los récords siguen valiendo en memoria.
-        }
+        if (_folder is not null)
+            RobloxBridge.SaveJson(_folder, FileName, new StoredRace(_records.Values.ToArray(), _track));
     }
 
     private static Dictionary<long, string> PilotNames(JsonElement state)
@@ -251,37 +237,12 @@ public sealed class RobloxRaceBoard
             if (pilot.ValueKind != JsonValueKind.Object || UserId(pilot, "roblox_user_id") is not { } id)
                 continue;
 
-            result[id] = DisplayName(pilot.TryGetProperty("roblox_name", out var name) && name.ValueKind == JsonValueKind.String
+            result[id] = RobloxBattleBoard.DisplayName(pilot.TryGetProperty("roblox_name", out var name) && name.ValueKind == JsonValueKind.String
                 ? name.GetString()
                 : null);
         }
 
         return result;
-    }
-
-    private static RobloxRaceFeedPerson Person(Dictionary<long, string> names, long userId) =>
-        new(userId, names.TryGetValue(userId, out var name) ? name : "Invitado");
-
-    private static RobloxRaceFeedPerson[] People(Dictionary<long, string> names, JsonElement item, string property)
-    {
-        if (!item.TryGetProperty(property, out var list) || list.ValueKind != JsonValueKind.Array)
-            return [];
-
-        var result = new List<RobloxRaceFeedPerson>();
-        foreach (var value in list.EnumerateArray())
-        {
-            long? id = value.ValueKind switch
-            {
-                JsonValueKind.String when long.TryParse(value.GetString(), out var parsed) => parsed,
-                JsonValueKind.Number when value.TryGetInt64(out var parsed) => parsed,
-                _ => null,
-            };
-
-            if (id is { } userId)
-                result.Add(Person(names, userId));
-        }
-
-        return result.ToArray();
     }
 
     /// <summary>The state's <c>track</c> as [x, z] points, from [x, z] pairs or {x, z} objects.</summary>
@@ -308,9 +269,6 @@ public sealed class RobloxRaceBoard
     private static bool SameTrack(double[][] track, double[][]? held) =>
         held is not null && held.Length == track.Length
         && track.Zip(held).All(pair => pair.First.AsSpan().SequenceEqual(pair.Second));
-
-    private static string DisplayName(string? name) =>
-        string.IsNullOrWhiteSpace(name) ? "Invitado" : name.Trim();
 
     /// <summary>What <c>race.json</c> holds.</summary>
     private sealed record StoredRace(IReadOnlyList<RobloxRaceRecord>? Records, double[][]? Track);

@@ -25,7 +25,6 @@ public sealed class RobloxViewerRegistry
     /// <summary>How long a real link stays before the viewer may switch to another account.</summary>
     public static readonly TimeSpan ChangeCooldown = TimeSpan.FromMinutes(10);
 
-    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
     private readonly object _gate = new();
     private readonly Dictionary<string, RobloxViewerLink> _links = new(StringComparer.Ordinal);
     private string? _folder;
@@ -48,7 +47,7 @@ public sealed class RobloxViewerRegistry
         {
             var path = folder is null ? null : Path.Combine(folder, FileName);
             if (path is not null && File.Exists(path))
-                stored = JsonSerializer.Deserialize<Dictionary<string, RobloxViewerLink>>(File.ReadAllText(path), JsonOptions);
+                stored = JsonSerializer.Deserialize<Dictionary<string, RobloxViewerLink>>(File.ReadAllText(path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
         {
@@ -140,19 +139,7 @@ public sealed class RobloxViewerRegistry
 
     private void SaveLocked()
     {
-        if (_folder is null)
-            return;
-
-        try
-        {
-            Directory.CreateDirectory(_folder);
-            var path = Path.Combine(_folder, FileName);
-            File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(_links, JsonOptions));
-            File.Move(path + ".tmp", path, true);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {
-            // Sin disco escribible los enlaces siguen valiendo en memoria.
-        }
+        if (_folder is not null)
+            RobloxBridge.SaveJson(_folder, FileName, _links);
     }
 }
