@@ -7,7 +7,8 @@ namespace SyreMex.App;
 
 /// <summary>
 /// Inline preview of one library file inside the picker: a loading line first, then the image,
-/// or a player for video and audio, read from the local cached copy.
+/// or a player for video and audio, read from the local cached copy. Its close button asks the
+/// picker to hide it.
 /// </summary>
 public sealed class InlineMediaPreviewControl : UserControl, IAsyncDisposable
 {
@@ -15,10 +16,20 @@ public sealed class InlineMediaPreviewControl : UserControl, IAsyncDisposable
     private readonly ContentControl _media = new() { MinHeight = 120 };
     private MediaElement? _player;
 
+    public event EventHandler? CloseRequested;
+
     public InlineMediaPreviewControl()
     {
         var panel = new DockPanel();
+        var close = new Button { Content = "Cerrar", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 0, 6) };
+        close.Click += (_, _) =>
+        {
+            StopPlayer();
+            CloseRequested?.Invoke(this, EventArgs.Empty);
+        };
+        DockPanel.SetDock(close, Dock.Top);
         DockPanel.SetDock(_caption, Dock.Top);
+        panel.Children.Add(close);
         panel.Children.Add(_caption);
         panel.Children.Add(_media);
         Content = panel;
