@@ -2,7 +2,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
+using PvZFusionConnector.Configuration;
+using SelvaLix.BBR2Connector.Profiles;
 using SelvaLix.ConnectorTests;
+using SelvaLix.CrashConnector.Actions;
+using SelvaLix.StrikersConnector.Actions;
 using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
 using SyreMex.Core.Live;
@@ -114,6 +118,43 @@ public class GameClientTests
         Assert.False(service.OwnsRunningProcess);
         using var client = new CrashGameClient(url);
         Assert.Null((await client.CheckHealthAsync()).Mode);
+    }
+
+    [Fact]
+    public void TheShippedCatalogsOfferOnlyKeysTheConnectorsAcceptAndHoldTheGiftTheStandInSends()
+    {
+        var catalogs = new CatalogService();
+        var pvz = catalogs.LoadGameCatalog(GameConnectorClientFactory.PvZFusionGameKey);
+        var crash = catalogs.LoadGameCatalog(GameConnectorClientFactory.CrashBandicootGameKey);
+        var strikers = catalogs.LoadGameCatalog(GameConnectorClientFactory.MarioStrikersGameKey);
+        var bbr2 = catalogs.LoadGameCatalog(GameConnectorClientFactory.BBR2GameKey);
+        foreach (var catalog in new[] { pvz, crash, strikers, bbr2 })
+        {
+            Assert.NotEmpty(catalog);
+            Assert.All(catalog, item => Assert.True(item.IsSelectable, item.Key));
+        }
+
+        // Plants and zombies go out as the mod's catalog spawn keys, and the mod reads the entity id from the key.
+        foreach (var item in pvz)
+        {
+            var itemKey = item.Category is "Planta" or "Zombi" ? "pvz_spawn_catalog_" + item.Key : item.Key;
+            var id = -1;
+            Assert.True(ActionCatalog.Contains(itemKey) && item.Category switch
+            {
+                "Planta" => EntityCatalog.TryResolveExplicitPlant(itemKey, out id),
+                "Zombi" => EntityCatalog.TryResolveExplicitZombie(itemKey, out id),
+                _ => true
+            }, itemKey);
+            Assert.Equal(item.InternalId ?? -1, id);
+        }
+        Assert.Subset(CrashActionCatalog.Keys.Except(CrashActionCatalog.Pending).ToHashSet(), crash.Select(item => item.Key).ToHashSet());
+        Assert.All(strikers, item => Assert.True(StrikersActionCatalog.Contains(item.Key), item.Key));
+        Assert.All(strikers.Where(item => item.InternalId is not null), item => Assert.Equal((int)StrikersActionCatalog.PowerUps[item.Key].PowerUp, item.InternalId));
+        var profiles = new BBR2MemoryProfileLoader().LoadAll();
+        Assert.NotEmpty(profiles);
+        Assert.All(profiles, profile => Assert.All(bbr2, item => Assert.Equal("supported", profile.Actions[item.Key].Status)));
+
+        Assert.Contains(catalogs.LoadGifts(), gift => gift.Id == Rose.TriggerKey);
     }
 
     private sealed class ScriptedHandler(Func<HttpRequestMessage, int, (int Code, string Body)> answer) : HttpMessageHandler
