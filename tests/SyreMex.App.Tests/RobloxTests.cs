@@ -48,39 +48,26 @@ public class RobloxTests
     }
 
     [Fact]
-    public async Task RaceLayersAreServedAndTheirStateWaitsForTheBridge()
+    public async Task RaceAndBattleLayersAreServedAndTheirStatesWaitForTheBridge()
     {
         var (server, bridge) = await StartAsync();
         await using var _ = server;
         using var __ = bridge;
 
-        foreach (var layer in RobloxRaceLayerEndpoints.Layers)
+        foreach (var (game, layers) in new[] { ("race", RobloxRaceLayerEndpoints.Layers), ("battle", RobloxBattleLayerEndpoints.Layers) })
         {
-            var page = await Http.GetAsync("layers/race/" + layer.Key);
-            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-            Assert.Contains($"const KIND='{layer.Key}'", await page.Content.ReadAsStringAsync());
-            Assert.True(page.Headers.CacheControl?.NoStore);
+            foreach (var kind in layers.Select(layer => layer.Key))
+            {
+                var page = await Http.GetAsync($"layers/{game}/{kind}");
+                Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+                Assert.Contains($"const KIND='{kind}'", await page.Content.ReadAsStringAsync());
+                Assert.True(page.Headers.CacheControl?.NoStore);
+            }
+            Assert.False((await Http.GetFromJsonAsync<JsonElement>($"{game}/state")).GetProperty("active").GetBoolean());
         }
+        // The race has a header layer; the battle has none, and neither has a podium.
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("layers/race/podium")).StatusCode);
-        Assert.False((await Http.GetFromJsonAsync<JsonElement>("race/state")).GetProperty("active").GetBoolean());
-    }
-
-    [Fact]
-    public async Task BattleLayersAreServedAndTheirStateWaitsForTheBridge()
-    {
-        var (server, bridge) = await StartAsync();
-        await using var _ = server;
-        using var __ = bridge;
-
-        foreach (var layer in RobloxBattleLayerEndpoints.Layers)
-        {
-            var page = await Http.GetAsync("layers/battle/" + layer.Key);
-            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-            Assert.Contains($"const KIND='{layer.Key}'", await page.Content.ReadAsStringAsync());
-        }
-        // The race has a header layer; the battle has none.
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync("layers/battle/header")).StatusCode);
-        Assert.False((await Http.GetFromJsonAsync<JsonElement>("battle/state")).GetProperty("active").GetBoolean());
     }
 
     [Fact]
