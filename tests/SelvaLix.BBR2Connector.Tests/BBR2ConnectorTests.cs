@@ -49,7 +49,7 @@ public sealed class BBR2ConnectorTests : IDisposable
     private static Task<string> StartConnectorAsync()
     {
         WriteStandInProfile();
-        return ConnectorTestHost.StartConnectorAsync(typeof(BBR2EventRequest).Assembly, Http);
+        return ConnectorTestHost.StartConnectorAsync(typeof(BBR2EventRequest).Assembly);
     }
 
     private static async Task<(HttpStatusCode Code, JsonElement Body)> SendAsync(string baseUrl, string path, object? body = null)

@@ -19,24 +19,9 @@ public sealed class CrashConnectorTests
     /// <summary>Starts a stand-in emulator (unless emulatorPort is given) and a connector in front of it.</summary>
     private static async Task<string> StartAsync(int? emulatorPort = null, params string[] standInArgs)
     {
-        if (emulatorPort is null)
-        {
-            emulatorPort = ConnectorTestHost.FreePort();
-            ConnectorTestHost.Run(Assembly.Load("PcsxReduxStandIn"), ["--port", emulatorPort.ToString()!, .. standInArgs]);
-        }
-        var port = ConnectorTestHost.FreePort();
-        ConnectorTestHost.Run(typeof(CrashEventRequest).Assembly, "--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
-        var baseUrl = $"http://127.0.0.1:{port}";
-        for (var attempt = 0; ; attempt++)
-        {
-            try
-            {
-                var health = await HealthAsync(baseUrl);
-                if (standInArgs.Length > 0 || health.GetProperty("emulator_reachable").GetBoolean() || attempt > 50) return baseUrl;
-            }
-            catch (HttpRequestException) when (attempt < 50) { }
-            await Task.Delay(200);
-        }
+        var emulator = emulatorPort is null ? await ConnectorTestHost.StartPcsxReduxAsync(standInArgs) : $"http://127.0.0.1:{emulatorPort}";
+        return await ConnectorTestHost.StartAsync(typeof(CrashEventRequest).Assembly, port => ["--port", port.ToString(), "--emulator", emulator],
+            async baseUrl => (await HealthAsync(baseUrl)).GetProperty("emulator_reachable").GetBoolean() || emulatorPort is not null || standInArgs.Length > 0);
     }
 
     private static async Task<JsonElement> HealthAsync(string baseUrl) =>
@@ -127,7 +112,9 @@ public sealed class CrashConnectorTests
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{emulatorPort}/");
         listener.Start();
-        ConnectorTestHost.Run(typeof(CrashEventRequest).Assembly, "--port", ConnectorTestHost.FreePort().ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
+        // Ready on any answer from the connector itself, so that no health probe adds to the watcher's queries.
+        _ = ConnectorTestHost.StartAsync(typeof(CrashEventRequest).Assembly,
+            port => ["--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}"], ConnectorTestHost.Answers("/"));
         var stopAt = DateTime.UtcNow.AddSeconds(4);
         var stateQueries = 0;
         while (DateTime.UtcNow < stopAt)

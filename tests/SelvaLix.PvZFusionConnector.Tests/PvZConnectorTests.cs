@@ -20,20 +20,7 @@ public sealed class PvZHostFixture
 
     public PvZHostFixture()
     {
-        var port = ConnectorTestHost.FreePort();
-        Environment.SetEnvironmentVariable("PVZ_FUSION_CONNECTOR_PORT", port.ToString());
-        ConnectorTestHost.Run(Assembly.Load("PvZHost"));
-        BaseUrl = $"http://127.0.0.1:{port}";
-        for (var attempt = 0; attempt < 50; attempt++)
-        {
-            try
-            {
-                var health = Http.GetFromJsonAsync<JsonElement>(BaseUrl + "/health").Result;
-                if (health.GetProperty("scene_ready").GetBoolean()) return;
-            }
-            catch (AggregateException) { }
-            Thread.Sleep(200);
-        }
+        BaseUrl = ConnectorTestHost.StartPvZHostAsync().GetAwaiter().GetResult();
     }
 }
 

@@ -41,7 +41,7 @@ public sealed class StrikersConnectorTests : IDisposable
     }
 
     private static Task<string> StartConnectorAsync() =>
-        ConnectorTestHost.StartConnectorAsync(typeof(StrikersEventRequest).Assembly, Http);
+        ConnectorTestHost.StartConnectorAsync(typeof(StrikersEventRequest).Assembly);
 
     private static async Task<JsonElement> GetAsync(string baseUrl, string path) =>
         await Http.GetFromJsonAsync<JsonElement>(baseUrl + path);

@@ -31,10 +31,7 @@ public class GameClientTests
     [Fact]
     public async Task PvZCommandsReachTheModInItsHostAndComeBackConfirmed()
     {
-        var port = ConnectorTestHost.FreePort();
-        Environment.SetEnvironmentVariable("PVZ_FUSION_CONNECTOR_PORT", port.ToString());
-        ConnectorTestHost.Run(Assembly.Load("PvZHost"));
-        using var client = GameConnectorClientFactory.Create(GameConnectorClientFactory.PvZFusionGameKey, $"http://127.0.0.1:{port}");
+        using var client = GameConnectorClientFactory.Create(GameConnectorClientFactory.PvZFusionGameKey, await ConnectorTestHost.StartPvZHostAsync());
 
         Assert.True((await ReadyAsync(client)).Ready);
         var sun = await client.DeliverAsync(new AssignmentCommandItem("pvz_add_sun_25", "Sol", "Recurso", null, "☀", null), Rose);
@@ -49,11 +46,9 @@ public class GameClientTests
     [Fact]
     public async Task CrashCommandsReachTheConnectorInFrontOfTheEmulatorStandIn()
     {
-        var emulatorPort = ConnectorTestHost.FreePort();
-        ConnectorTestHost.Run(Assembly.Load("PcsxReduxStandIn"), "--port", emulatorPort.ToString());
-        var port = ConnectorTestHost.FreePort();
-        ConnectorTestHost.Run(Assembly.Load("CrashConnector"), "--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}");
-        using var client = GameConnectorClientFactory.Create(GameConnectorClientFactory.CrashBandicootGameKey, $"http://127.0.0.1:{port}");
+        var emulator = await ConnectorTestHost.StartPcsxReduxAsync();
+        using var client = GameConnectorClientFactory.Create(GameConnectorClientFactory.CrashBandicootGameKey,
+            await ConnectorTestHost.StartAsync(Assembly.Load("CrashConnector"), port => ["--port", port.ToString(), "--emulator", emulator], ConnectorTestHost.Answers("/health")));
 
         Assert.True((await ReadyAsync(client)).Ready);
         var life = await client.DeliverAsync(new AssignmentCommandItem("crash_life_grant", "Vida", "Acción", null, "❤", null), Rose);
@@ -76,9 +71,9 @@ public class GameClientTests
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "profiles", "bbr2-standin.json"),
                 File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bbr2-standin.json")).Replace("SHA256", sha256));
             using var strikers = GameConnectorClientFactory.Create(GameConnectorClientFactory.MarioStrikersGameKey,
-                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("StrikersConnector"), http));
+                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("StrikersConnector")));
             using var bbr2 = GameConnectorClientFactory.Create(GameConnectorClientFactory.BBR2GameKey,
-                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("BBR2Connector"), http));
+                await ConnectorTestHost.StartConnectorAsync(Assembly.Load("BBR2Connector")));
 
             Assert.True((await ReadyAsync(strikers)).Ready);
             var goal = await strikers.DeliverAsync(new AssignmentCommandItem("strikers_goal_for", "Gol", "Marcador", null, "⚽", null), Rose);
