@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
+using SyreMex.App.Services;
 using SyreMex.App.ViewModels;
 
 namespace SyreMex.App;
@@ -101,7 +102,10 @@ public partial class NewGroupWindow : Window
             return;
 
         // Every new group gets a fresh id and a default name, for example "Carrera DLG 1".
-        CreatedGroup = new GroupListItem(Guid.NewGuid(), $"{game.DisplayName} 1", game.GameKey, game.DisplayName);
+        CreatedGroup = new GroupListItem(Guid.NewGuid(), $"{game.DisplayName} 1", game.GameKey, game.DisplayName)
+        {
+            ConnectorBaseUrl = GameConnectorClientFactory.DefaultBaseUrl(game.GameKey)
+        };
         DialogResult = true;
     }
 
