@@ -169,6 +169,18 @@ public partial class CloudMediaPickerWindow : Window
         {
             var localPath = await _cache.GetOrDownloadAsync(_library, item);
             item.ThumbnailSource ??= await CloudThumbnailService.Shared.CreateFromLocalFileAsync(item, localPath);
+            // The inline player can't play WebM; the preview window plays it through WebView2, on a
+            // temporary copy that it deletes when it closes.
+            if (item.MediaType == "video" && item.Extension.Equals("webm", StringComparison.OrdinalIgnoreCase))
+            {
+                InlinePreviewBorder.Visibility = Visibility.Collapsed;
+                var temporaryPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SelvaLix-Preview")).FullName,
+                    Guid.NewGuid().ToString("N") + ".webm");
+                File.Copy(localPath, temporaryPath);
+                new MediaPreviewWindow(item, temporaryPath) { Owner = this }.Show();
+                SetState($"Vista previa abierta: {item.DisplayName}.");
+                return;
+            }
             await InlinePreview.ShowAsync(item, localPath);
             SetState($"Vista previa lista: {item.DisplayName}.");
         }

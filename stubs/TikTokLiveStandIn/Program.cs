@@ -1,8 +1,9 @@
 /*
  * Stand-in for the TikTok LIVE helper process that ProcessTikTokEventBridge starts (TikTok LIVE can't
- * be reached here). It takes the handle as its argument, prints {"kind":"status","state":"Connected"}
- * and then one LiveEventJson event line on stdout for each line typed on stdin; it ends when stdin
- * ends. Point the app at its build output with SYREMEX_TIKTOK_HELPER=<path of TikTokLiveHelper>.
+ * be reached here). It takes the handle as its argument, prints {"kind":"status","state":"Connected",
+ * "roomId":"..."}, naming one new LIVE room per run, and then one LiveEventJson event line on stdout
+ * for each line typed on stdin; it ends when stdin ends. Point the app at its build output with
+ * SYREMEX_TIKTOK_HELPER=<path of TikTokLiveHelper>.
  *
  * Input lines, optionally led by @viewer (default "viewer") and by +follower, +friend, +superfan or
  * +topdonor:
@@ -20,7 +21,8 @@ if (handle.Length == 0)
     return 2;
 }
 Console.Error.WriteLine($"Stand-in of TikTok LIVE for @{handle}: type events, one per line.");
-Console.WriteLine(LiveEventJson.StatusLine(LiveConnectionState.Connected));
+var roomId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
+Console.WriteLine(LiveEventJson.StatusLine(LiveConnectionState.Connected, roomId));
 
 string? line;
 while ((line = Console.ReadLine()) is not null)
@@ -41,7 +43,7 @@ while ((line = Console.ReadLine()) is not null)
     if (command == "status")
     {
         if (rest.Length == 1 && Enum.TryParse<LiveConnectionState>(rest[0], true, out var state) && Enum.IsDefined(state))
-            Console.WriteLine(LiveEventJson.StatusLine(state));
+            Console.WriteLine(LiveEventJson.StatusLine(state, roomId));
         else
             Console.Error.WriteLine($"Unknown state: {line}");
         continue;

@@ -10,17 +10,26 @@ public class LiveEventTests
     public async Task AGiftFromTheTikTokStandInReachesItsAssignmentThroughTheRouter()
     {
         // The bridge starts the helper that SYREMEX_TIKTOK_HELPER names; this script runs the
-        // stand-in with one typed gift line, in the place of a person at its console.
-        var script = Path.Combine(Directory.CreateTempSubdirectory().FullName, "helper.sh");
-        File.WriteAllText(script, $"#!/bin/sh\nprintf '@ana gift rose 2 5\\n' | exec dotnet \"{Path.Combine(AppContext.BaseDirectory, "TikTokLiveHelper.dll")}\" \"$@\"\n");
+        // stand-in with one typed gift line, in the place of a person at its console, and keeps a copy of what it prints.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var script = Path.Combine(folder, "helper.sh");
+        var printed = Path.Combine(folder, "printed.txt");
+        File.WriteAllText(script, $"#!/bin/sh\nprintf '@ana gift rose 2 5\\n' | dotnet \"{Path.Combine(AppContext.BaseDirectory, "TikTokLiveHelper.dll")}\" \"$@\" | tee \"{printed}\"\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable(ProcessTikTokEventBridge.HelperPathVariable, script);
         await using var bridge = new ProcessTikTokEventBridge();
         var received = new TaskCompletionSource<NormalizedLiveEvent>();
         bridge.EventReceived += (_, liveEvent) => received.TrySetResult(liveEvent);
+        LiveProfile? profile = null;
+        bridge.ProfileChanged += (_, changed) => profile ??= changed;
 
         await bridge.ConnectAsync("@streamer", default);
         var gift = await received.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // The profile names the LIVE room of the stand-in's Connected line, so that a new LIVE starts the per-LIVE memories over.
+        SpinWait.SpinUntil(() => File.ReadAllText(printed).Contains('\n'), 5000);
+        using var connected = System.Text.Json.JsonDocument.Parse(File.ReadLines(printed).First());
+        Assert.Equal(connected.RootElement.GetProperty("roomId").GetString(), profile?.RoomId);
+        Assert.NotNull(profile?.RoomId);
 
         var rose = new AssignmentListItem { EventType = "Gift", EventId = "rose" };
         var lion = new AssignmentListItem { EventType = "Gift", EventId = "lion" };

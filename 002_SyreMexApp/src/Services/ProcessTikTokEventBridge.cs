@@ -152,9 +152,10 @@ public sealed class ProcessTikTokEventBridge : ILiveEventBridge, IAsyncDisposabl
             {
                 case "status":
                     var state = LiveEventJson.Status(value);
-                    // The profile is raised before the Connected state, as the Kick bridge does.
+                    // The profile, with the LIVE room the helper connected to, is raised before the
+                    // Connected state, as the Kick bridge does.
                     if (state == LiveConnectionState.Connected && State != LiveConnectionState.Connected)
-                        ProfileChanged?.Invoke(this, new LiveProfile(_handle, "@" + _handle, null, null));
+                        ProfileChanged?.Invoke(this, new LiveProfile(_handle, "@" + _handle, null, LiveEventJson.RoomId(value)));
                     SetState(state);
                     break;
                 case "event" when LiveEventJson.Event(value) is { } eventValue:

@@ -1,6 +1,7 @@
 /*
  * One JSON object per line, shared by the TikTok helper process's stdout and the Kick relay:
- * {"kind":"status","state":"Connected"} carries a connection state and
+ * {"kind":"status","state":"Connected","roomId":"7301"} carries a connection state (and, from the
+ * TikTok helper, the LIVE room it connected to, which tells one LIVE from the next) and
  * {"kind":"event","event":{...}} carries one NormalizedLiveEvent with camelCase field names and enum
  * values written as their names. Readers take the kind first, then the state or the event.
  */
@@ -29,6 +30,12 @@ public static class LiveEventJson
             ? parsed
             : LiveConnectionState.Faulted;
 
+    /// <summary>The LIVE room a status line names, or null.</summary>
+    public static string? RoomId(JsonElement line) =>
+        line.ValueKind == JsonValueKind.Object && line.TryGetProperty("roomId", out var room) && room.ValueKind == JsonValueKind.String
+            ? room.GetString()
+            : null;
+
     /// <summary>
     /// Null when the line has no "event" object; a field of the wrong type throws JsonException.
     /// </summary>
@@ -37,8 +44,8 @@ public static class LiveEventJson
             ? value.Deserialize<NormalizedLiveEvent>(Options)
             : null;
 
-    public static string StatusLine(LiveConnectionState state) =>
-        JsonSerializer.Serialize(new { kind = "status", state }, Options);
+    public static string StatusLine(LiveConnectionState state, string? roomId = null) =>
+        JsonSerializer.Serialize(new { kind = "status", state, roomId }, Options);
 
     public static string EventLine(NormalizedLiveEvent liveEvent) =>
         JsonSerializer.Serialize(new { kind = "event", @event = liveEvent }, Options);
