@@ -171,7 +171,7 @@ public partial class CloudMediaPickerWindow : Window
             item.ThumbnailSource ??= await CloudThumbnailService.Shared.CreateFromLocalFileAsync(item, localPath);
             // The inline player can't play WebM; the preview window plays it through WebView2, on a
             // temporary copy that it deletes when it closes.
-            if (item.MediaType == "video" && item.Extension.Equals("webm", StringComparison.OrdinalIgnoreCase))
+            if (item.IsWebMVideo)
             {
                 InlinePreviewBorder.Visibility = Visibility.Collapsed;
                 var temporaryPath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "SelvaLix-Preview")).FullName,

@@ -61,7 +61,7 @@ public partial class MediaPreviewWindow : Window
 
         // MediaElement is not used for WebM; playback goes through the embedded browser, which
         // Window_Loaded sets up once the window exists.
-        if (item.MediaType == "video" && item.Extension.Equals("webm", StringComparison.OrdinalIgnoreCase))
+        if (item.IsWebMVideo)
         {
             _useWebPreview = true;
             WebPreview.Visibility = Visibility.Visible;

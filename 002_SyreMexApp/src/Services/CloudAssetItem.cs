@@ -39,6 +39,8 @@ public sealed record CloudAssetItem(
     public string DateLabel => CreatedAt.LocalDateTime.ToString("dd/MM/yyyy HH:mm", CultureInfo.CurrentCulture);
     public string Icon => MediaType switch { "image" => "▧", "video" => "▶", "audio" => "♫", _ => "◆" };
     public string ScopeLabel => Scope == "official" ? "Biblioteca oficial" : "Mi biblioteca";
+    /// <summary>WPF's MediaElement can't play WebM; previews play it through WebView2.</summary>
+    public bool IsWebMVideo => MediaType == "video" && Extension.Equals("webm", StringComparison.OrdinalIgnoreCase);
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private ImageSource? _thumbnailSource;
