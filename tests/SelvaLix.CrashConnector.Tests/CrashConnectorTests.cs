@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json;
 using SelvaLix.CrashConnector.Contracts;
 using SelvaLix.ConnectorTests;
@@ -20,7 +19,7 @@ public sealed class CrashConnectorTests
     private static async Task<string> StartAsync(int? emulatorPort = null, params string[] standInArgs)
     {
         var emulator = emulatorPort is null ? await ConnectorTestHost.StartPcsxReduxAsync(standInArgs) : $"http://127.0.0.1:{emulatorPort}";
-        return await ConnectorTestHost.StartAsync(typeof(CrashEventRequest).Assembly, port => ["--port", port.ToString(), "--emulator", emulator],
+        return await ConnectorTestHost.StartCrashConnectorAsync(emulator,
             async baseUrl => (await HealthAsync(baseUrl)).GetProperty("emulator_reachable").GetBoolean() || emulatorPort is not null || standInArgs.Length > 0);
     }
 
@@ -113,8 +112,7 @@ public sealed class CrashConnectorTests
         listener.Prefixes.Add($"http://127.0.0.1:{emulatorPort}/");
         listener.Start();
         // Ready on any answer from the connector itself, so that no health probe adds to the watcher's queries.
-        _ = ConnectorTestHost.StartAsync(typeof(CrashEventRequest).Assembly,
-            port => ["--port", port.ToString(), "--emulator", $"http://127.0.0.1:{emulatorPort}"], ConnectorTestHost.Answers("/"));
+        _ = ConnectorTestHost.StartCrashConnectorAsync($"http://127.0.0.1:{emulatorPort}", ConnectorTestHost.Answers("/"));
         var stopAt = DateTime.UtcNow.AddSeconds(4);
         var stateQueries = 0;
         while (DateTime.UtcNow < stopAt)

@@ -21,11 +21,11 @@ internal static class ConnectorTestHost
     }
 
     /// <summary>Runs the assembly's entry point on a background thread; a program that throws (a port taken meanwhile) ends only its thread and calls failed.</summary>
-    public static void Run(Assembly assembly, string[] args, Action? failed = null) =>
+    private static void Run(Assembly assembly, string[] args, Action failed) =>
         new Thread(() =>
         {
             try { assembly.EntryPoint!.Invoke(null, [args]); }
-            catch (Exception) { failed?.Invoke(); }
+            catch (Exception) { failed(); }
         }) { IsBackground = true }.Start();
 
     /// <summary>
@@ -74,6 +74,10 @@ internal static class ConnectorTestHost
             Environment.SetEnvironmentVariable("PVZ_FUSION_CONNECTOR_PORT", port.ToString());
             return [];
         }, async baseUrl => (await Http.GetFromJsonAsync<JsonElement>(baseUrl + "/health")).GetProperty("scene_ready").GetBoolean());
+
+    /// <summary>Starts the Crash connector in front of the emulator at its URL; ready defaults to its health answering.</summary>
+    public static Task<string> StartCrashConnectorAsync(string emulator, Func<string, Task<bool>>? ready = null) =>
+        StartAsync(Assembly.Load("CrashConnector"), port => ["--port", port.ToString(), "--emulator", emulator], ready ?? Answers("/health"));
 
     /// <summary>Starts the PCSX-Redux stand-in with its switches (--no-script, --no-disc).</summary>
     public static Task<string> StartPcsxReduxAsync(params string[] standInArgs) =>

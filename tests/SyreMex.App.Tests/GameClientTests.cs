@@ -48,7 +48,7 @@ public class GameClientTests
     {
         var emulator = await ConnectorTestHost.StartPcsxReduxAsync();
         using var client = GameConnectorClientFactory.Create(GameConnectorClientFactory.CrashBandicootGameKey,
-            await ConnectorTestHost.StartAsync(Assembly.Load("CrashConnector"), port => ["--port", port.ToString(), "--emulator", emulator], ConnectorTestHost.Answers("/health")));
+            await ConnectorTestHost.StartCrashConnectorAsync(emulator));
 
         Assert.True((await ReadyAsync(client)).Ready);
         var life = await client.DeliverAsync(new AssignmentCommandItem("crash_life_grant", "Vida", "Acción", null, "❤", null), Rose);
