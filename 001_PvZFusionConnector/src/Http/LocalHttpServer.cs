@@ -232,7 +232,15 @@ public sealed class LocalHttpServer : IDisposable {
 
         // Parsing, the confirmation phrase and the readiness check all happen in Arm; this method
         // only checks the content type and the size.
-        return SunflowerArmHandler.Arm(buffer.ToArray(), _executionGate, _readiness);
+        var armResult = SunflowerArmHandler.Arm(buffer.ToArray(), _executionGate, _readiness);
+        // Dispose may have restored the gate while the body was being read, so an arm that lands
+        // after shutdown began is undone here.
+        if (Volatile.Read(ref _stopping) != 0) {
+            _executionGate.RestoreValidatedOnly();
+            return new HandlerResult(503, new ErrorResponse(
+                false, false, "shutting_down", false, "delivery_not_attempted"));
+        }
+        return armResult;
     }
 
     /// <summary>
