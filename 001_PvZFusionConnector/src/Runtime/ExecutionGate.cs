@@ -35,13 +35,21 @@ public sealed class ExecutionGate
     /// </summary>
     public string ModeName()
     {
-        return Mode switch
+        ExecutionMode mode;
+        string? armedAction;
+        lock (_gate)
         {
-            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsExplicitCatalogPlant(ArmedAction) => "armed_catalog_plant_test",
-            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsExplicitCatalogZombie(ArmedAction) => "armed_catalog_zombie_test",
-            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsMowerAction(ArmedAction) => "armed_mower_test",
-            ExecutionMode.ArmedTest when ArmedAction == "pvz_spawn_basic_plant" => "armed_plant_test",
-            ExecutionMode.ArmedTest when ArmedAction == "pvz_spawn_basic_zombie" => "armed_zombie_test",
+            mode = _mode;
+            armedAction = _armedAction;
+        }
+
+        return mode switch
+        {
+            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsExplicitCatalogPlant(armedAction) => "armed_catalog_plant_test",
+            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsExplicitCatalogZombie(armedAction) => "armed_catalog_zombie_test",
+            ExecutionMode.ArmedTest when Configuration.ActionCatalog.IsMowerAction(armedAction) => "armed_mower_test",
+            ExecutionMode.ArmedTest when armedAction == "pvz_spawn_basic_plant" => "armed_plant_test",
+            ExecutionMode.ArmedTest when armedAction == "pvz_spawn_basic_zombie" => "armed_zombie_test",
             ExecutionMode.ArmedTest => "armed_test",
             ExecutionMode.TestConsumed => "test_consumed",
             _ => "validated_only"
