@@ -87,6 +87,7 @@ public sealed class SunActionExecutor
     private void Resolve(Type type)
     {
         if (_boardType == type) return;
+        _boardType = null;
         _sunBalance = type.GetProperty("theSun", BindingFlags.Instance | BindingFlags.Public)
             ?? throw new MissingMemberException(type.FullName, "theSun");
         _getSun = type.GetMethod(
