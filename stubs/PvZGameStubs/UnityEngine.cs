@@ -256,7 +256,7 @@ namespace UnityEngine
     {
         public string sortingLayerName;
         public int sortingOrder;
-        public Material material;
+        public Material sharedMaterial;
         public Bounds bounds => new(transform.position, Vector3.zero);
     }
 

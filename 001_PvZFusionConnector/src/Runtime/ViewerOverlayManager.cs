@@ -64,6 +64,10 @@ public sealed class ViewerOverlayManager : IDisposable
     /// label.
     /// </summary>
     private TMP_FontAsset? _font;
+    /// <summary>
+    /// Shared by every attached avatar renderer; created on the first attach that finds the shader.
+    /// </summary>
+    private static Material? _avatarMaterial;
 
     public ViewerOverlayManager()
     {
@@ -425,9 +429,13 @@ public sealed class ViewerOverlayManager : IDisposable
             renderer.sortingLayerName = "Default";
             renderer.sortingOrder = 20;
             var shader = Shader.Find("Sprites/Default");
-            // Each attach gets its own material; if the shader is not found the renderer keeps its
+            // All attaches share one material; if the shader is not found the renderer keeps its
             // default material.
-            if (shader is not null) renderer.material = new Material(shader);
+            if (shader is not null)
+            {
+                if (_avatarMaterial == null) _avatarMaterial = new Material(shader);
+                renderer.sharedMaterial = _avatarMaterial;
+            }
             entry.AvatarObject = avatarObject;
             MelonLoader.MelonLogger.Msg("Viewer avatar: sprite_attached.");
         }
