@@ -93,8 +93,12 @@ public partial class AppUpdateWindow : Window
                 window.DetailText.Text = Megabytes((long)(value * manifest.Bytes)) + " de " + Megabytes(manifest.Bytes);
             });
             var parcial = await AppUpdateService.DownloadAsync(manifest, progress, window._cancellation.Token);
-            // A null result with the window closed may only mean the person skipped, yet this path
-            // still offers the web download.
+            // A null result with the window closed may only mean the person skipped, so that case
+            // returns quietly and only a real failure offers the web download.
+            if (parcial == null && window._closed)
+            {
+                return false; // se salió la persona, el programa viejo sigue intacto
+            }
             if (parcial == null)
             {
                 // S052: no se puede quedar en silencio cuando la descarga automática
