@@ -342,7 +342,7 @@ public partial class CloudMediaPickerWindow : Window
                     failures.Add($"{Path.GetFileName(candidate.FilePath)}: {ex.Message}");
                 }
             }
-            RefreshEmptyState();
+            RefreshAssetFilter();
             if (lastUploaded is not null)
             {
                 // Clearing the search, and leaving an official-only scope, makes sure the new
