@@ -436,9 +436,10 @@ public partial class ConfigureGameWindow : Window
         // flags themselves are cleared only when the uninstall succeeded.
         RefreshModState();
         UninstallModButton.IsEnabled = true;
-        // Install is enabled only after a successful uninstall. On failure the mod is still
-        // considered installed.
-        InstallModButton.IsEnabled = result.Success;
+        // Install can be enabled only after a successful uninstall, and then only if the folder,
+        // version and game checks pass. On failure the mod is still considered installed.
+        if (result.Success) ValidateDirectory();
+        else InstallModButton.IsEnabled = false;
         MessageBox.Show(
             this,
             result.Message,
