@@ -217,11 +217,12 @@ public partial class MainWindow : Window
             if (!_skipSaveOnClose)
                 SaveState(false);
         };
-        // Teardown order: test deliveries are stopped first so no new sends start, then the
-        // connector processes, cloud clients, tunnel and public URLs, then the bridges, TTS, the
-        // overlay server they publish through, and Roblox last.
+        // Teardown order: public URL recovery and test deliveries are stopped first so no new
+        // sends start, then the connector processes, cloud clients, tunnel and public URLs, then
+        // the bridges, TTS, the overlay server they publish through, and Roblox last.
         Closed += async (_, _) =>
         {
+            StopPublicUrlRecovery();
             _testDeliveryQueue?.Writer.TryComplete();
             _testDeliveryCancellation?.Cancel();
             _testDeliveryCancellation?.Dispose();
