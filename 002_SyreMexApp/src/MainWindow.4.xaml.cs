@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 ? $"Kick vinculado: {_kickLink.ChannelSlug}"
                 : "La autorización de Kick no se completó.");
         }
-        catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or TaskCanceledException)
+        catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException or TaskCanceledException or Win32Exception)
         {
             MessageBox.Show(this, exception.Message, "No se pudo vincular Kick", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
