@@ -123,7 +123,6 @@ public partial class MainWindow
                 ? $"PvZ activo, esperando una partida · {group.Name} · entrega directa sin FIFO"
                 : $"Envío al juego activo · {group.Name} · {EffectiveAssignmentCount(assignments.Count)} asignación(es) activas";
             SetActivityStatus(status);
-            _activityLogService.Append(status);
         }
         catch (Exception exception)
         {
