@@ -41,10 +41,12 @@ public partial class MainWindow
         => value?.LocalDateTime.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture) ?? "—";
 
     /// <summary>
-    /// For example, 125.34 seconds gives minutes 2 and remainder 5.34, which renders as "2:05,3".
+    /// For example, 125.34 seconds rounds to 125.3, giving minutes 2 and remainder 5.3, which
+    /// renders as "2:05,3".
     /// </summary>
     internal static string FormatRaceDuration(double seconds)
     {
+        seconds = Math.Round(seconds, 1, MidpointRounding.AwayFromZero);
         var minutes = (int)(seconds / 60);
         var remainder = seconds % 60d;
         // The remainder is padded to two digits so that single-digit seconds still align. Any '.'
