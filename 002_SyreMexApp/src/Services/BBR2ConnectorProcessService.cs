@@ -24,6 +24,10 @@ public sealed class BBR2ConnectorProcessService : IDisposable
         string connectorBaseUrl,
         CancellationToken cancellationToken = default)
     {
+        if (!GameConnectorClientFactory.TryValidateLoopbackUrl(
+                connectorBaseUrl, out var parsedUrl, out var urlError))
+            return new ConnectorHealth(false, null, null, null, urlError);
+
         using var currentClient = new BBR2GameClient(connectorBaseUrl);
         var health = await currentClient.CheckHealthAsync(cancellationToken);
         // Any answering connector, started by this app or not, is reused rather than launching a
@@ -61,10 +65,6 @@ public sealed class BBR2ConnectorProcessService : IDisposable
                     null,
                     "Instala BBR2Connector desde Configurar juego antes de activarlo.");
             }
-
-            if (!GameConnectorClientFactory.TryValidateLoopbackUrl(
-                    connectorBaseUrl, out var parsedUrl, out var urlError))
-                return new ConnectorHealth(false, null, null, null, urlError);
 
             try
             {
@@ -193,7 +193,8 @@ public sealed class BBR2ConnectorProcessService : IDisposable
             Path.Combine(gameDirectory, "SelvaLix", "BBR2Connector", "BBR2Connector.exe"));
         // Only processes whose path matches this game's installed executable are killed; other
         // BBR2Connector copies are skipped.
-        foreach (var process in Process.GetProcessesByName("BBR2Connector"))
+        var processes = Process.GetProcessesByName("BBR2Connector");
+        foreach (var process in processes)
         {
             try
             {
@@ -209,12 +210,14 @@ public sealed class BBR2ConnectorProcessService : IDisposable
                 if (!process.WaitForExit(3000))
                 {
                     error = "BBR2Connector no terminó a tiempo. Ciérralo desde el Administrador de tareas y vuelve a intentar.";
+                    DisposeProcesses(processes);
                     return false;
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
             {
                 error = $"No se pudo cerrar BBR2Connector: {ex.Message}";
+                DisposeProcesses(processes);
                 return false;
             }
             finally
@@ -224,6 +227,12 @@ public sealed class BBR2ConnectorProcessService : IDisposable
         }
 
         return true;
+    }
+
+    private static void DisposeProcesses(Process[] processes)
+    {
+        foreach (var process in processes)
+            process.Dispose();
     }
 
     private static bool IsRequiredVersion(string? version)
