@@ -66,7 +66,7 @@ public sealed class CatalogService
                 return cached;
             }
 
-            var loaded = gameKey switch
+            var loaded = gameKey.ToLowerInvariant() switch
             {
                 "pvz_fusion" => LoadPvZCatalog(),
                 "mario_kart" => LoadActionCatalog("mario_kart_actions.json", MarioKartIconPath),
