@@ -68,6 +68,16 @@ public sealed class KickEventBridge(OverlayWebServer server, Func<KickLinkClient
                 null));
             SetState(LiveConnectionState.Connected);
         }
+        catch (OperationCanceledException) when (State == LiveConnectionState.Connecting)
+        {
+            SetState(LiveConnectionState.Disconnected);
+            throw;
+        }
+        catch (Exception) when (State == LiveConnectionState.Connecting)
+        {
+            SetState(LiveConnectionState.Faulted);
+            throw;
+        }
         finally
         {
             _gate.Release();
