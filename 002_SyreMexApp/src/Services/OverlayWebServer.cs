@@ -238,7 +238,15 @@ public sealed class OverlayWebServer : IAsyncDisposable
             app.MapGet("/park/roblox", (Func<HttpContext, Task<IResult>>)ServeRobloxParkAsync);
             RobloxRaceLayerEndpoints.Map(app, () => Volatile.Read(ref _robloxBridge));
             RobloxBattleLayerEndpoints.Map(app, () => Volatile.Read(ref _robloxBridge));
-            await app.StartAsync();
+            try
+            {
+                await app.StartAsync();
+            }
+            catch
+            {
+                await app.DisposeAsync();
+                throw;
+            }
             // _app is set only after StartAsync succeeds. If the port is busy, the next call
             // retries rather than seeing a half-started server as already running.
             _app = app;
@@ -301,7 +309,10 @@ public sealed class OverlayWebServer : IAsyncDisposable
             return;
         }
 
-        _challenge = null;
+        if (!ReferenceEquals(Interlocked.CompareExchange(ref _challenge, null, current), current))
+        {
+            return;
+        }
         Interlocked.Increment(ref _challengeVersion);
     }
 
