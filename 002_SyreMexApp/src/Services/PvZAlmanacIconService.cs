@@ -38,10 +38,12 @@ public sealed partial class PvZAlmanacIconService
                 "Aún no hay capturas. Actualiza el conector, abre el juego y entra en las secciones Plantas y Zombis del Almanaque.");
         }
 
-        // Only top-level files named like "plant_type_12.png" or "zombie_type_3.png" count; any
-        // other PNG in the folder is ignored here.
+        // Only top-level files named like "plant_type_12.png" or "zombie_type_3.png" count, and
+        // only those that Import would accept (catalog key and PNG check); others are ignored here.
+        var knownKeys = LoadKnownKeys();
         var available = Directory.EnumerateFiles(exportDirectory, "*.png", SearchOption.TopDirectoryOnly)
             .Where(path => IconFileNameRegex().IsMatch(Path.GetFileName(path)))
+            .Where(path => knownKeys.Contains(Path.GetFileNameWithoutExtension(path)) && IsValidPng(path))
             .ToArray();
         if (available.Length == 0)
         {
@@ -50,12 +52,12 @@ public sealed partial class PvZAlmanacIconService
 
         // CanImport is true as soon as one capture is absent from the override folder or differs
         // from it in content.
-        var missing = available.Any(source => !FilesEqual(
+        var changed = available.Count(source => !FilesEqual(
             source,
             Path.Combine(OverrideDirectory, Path.GetFileName(source))));
 
-        return missing
-            ? new AlmanacIconInspection(true, available.Length, $"Hay {available.Length:N0} miniaturas nuevas o modificadas listas para importar.")
+        return changed > 0
+            ? new AlmanacIconInspection(true, available.Length, $"Hay {changed:N0} miniaturas nuevas o modificadas listas para importar.")
             : new AlmanacIconInspection(
                 false,
                 available.Length,
