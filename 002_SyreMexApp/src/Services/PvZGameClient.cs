@@ -165,6 +165,10 @@ public sealed partial class PvZGameClient : IGameConnectorClient, IDisposable
             var payload = await ReadJsonAsync(response, cancellationToken);
             return response.IsSuccessStatusCode && String(payload, "mode") == "validated_only";
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return false;
+        }
         catch (HttpRequestException)
         {
             return false;
