@@ -172,8 +172,8 @@ public sealed class RobloxParkRoster
     {
         lock (_gate)
         {
-            // Someone already inside just gets the normal join handling.
-            if (IndexOf(_inside, viewer) >= 0)
+            // Someone already inside or knocked out just gets the normal join handling.
+            if (IndexOf(_inside, viewer) >= 0 || IndexOf(_knockedOut, viewer) >= 0)
                 return Join(viewer, userId, name, now);
             int waitingIndex = IndexOf(_waiting, viewer);
             // A queued viewer is taken out first so they are not listed twice after jumping to the
