@@ -41,10 +41,11 @@ public sealed class RobloxBattleBoard
 
         // The version moves for any object state, even one without an events array, so watchers
         // re-read after every accepted ingest.
-        Interlocked.Increment(ref _version);
-
         if (!state.TryGetProperty("events", out var events) || events.ValueKind != JsonValueKind.Array)
+        {
+            Interlocked.Increment(ref _version);
             return;
+        }
 
         // Fighter names map user IDs to display names; IDs without a captured name show as guests.
         var names = FighterNames(state);
@@ -82,6 +83,8 @@ public sealed class RobloxBattleBoard
                 AddLocked(kind, actor, Targets(names, item), now, count, health);
             }
         }
+
+        Interlocked.Increment(ref _version);
     }
 
     public void AddJoin(long userId, string name, DateTimeOffset now)
