@@ -63,7 +63,7 @@ public sealed record RobloxBattleRules(
         KillLife = int.Clamp(KillLife, 0, MaximumLife),
         FistDamage = FistDamage <= 0 ? Default.FistDamage : Math.Min(FistDamage, MaximumDamage),
         GiantSeconds = GiantSeconds <= 0 ? Default.GiantSeconds : Math.Min(GiantSeconds, MaximumGiantSeconds),
-        GiantDamage = GiantDamage <= 0 ? Default.GiantDamage : Math.Min(GiantDamage, MaximumLife),
+        GiantDamage = GiantDamage <= 0 ? Default.GiantDamage : Math.Min(GiantDamage, MaximumDamage),
         GiantLife = GiantLife <= 0 ? Default.GiantLife : Math.Min(GiantLife, MaximumLife)
     };
 
