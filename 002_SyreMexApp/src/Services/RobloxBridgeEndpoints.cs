@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Builder;
@@ -128,10 +129,14 @@ public static class RobloxBridgeEndpoints
             if (context.Request.ContentLength > MaximumRaceBody)
                 return Microsoft.AspNetCore.Http.Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
             var keep = new HashSet<long>();
+            using var buffer = new MemoryStream();
+            await context.Request.Body.CopyToAsync(buffer, context.RequestAborted);
             try
             {
-                var body = await JsonSerializer.DeserializeAsync<JsonElement>(
-                    context.Request.Body, cancellationToken: context.RequestAborted);
+                // An empty request body is the normal case and keeps no one.
+                var body = buffer.Length == 0
+                    ? default
+                    : JsonSerializer.Deserialize<JsonElement>(buffer.ToArray());
                 if (body.ValueKind == JsonValueKind.Object
                     && body.TryGetProperty("keep", out var keeps)
                     && keeps.ValueKind == JsonValueKind.Array)
@@ -147,7 +152,7 @@ public static class RobloxBridgeEndpoints
             }
             catch (JsonException)
             {
-                // An empty request body is the normal case.
+                return Microsoft.AspNetCore.Http.Results.BadRequest();
             }
             current.StartNewRace(keep);
             return Microsoft.AspNetCore.Http.Results.Json(new { ok = true, left = current.Roster.InsideCount });
