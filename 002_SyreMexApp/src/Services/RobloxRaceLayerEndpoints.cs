@@ -424,7 +424,7 @@ public static class RobloxRaceLayerEndpoints
          document.getElementById('lt').textContent=data.phase==='parrilla'||data.phase==='semaforo'?'Parrilla':results?'Resultados':'Posiciones';
          const shown=list.slice(0,list.length>12?11:12),rows=document.getElementById('rows'),now=performance.now(),seen=new Set();
          rows.style.height=(shown.length*ROW)+'px';
-         shown.forEach((p,i)=>{seen.add(p.id);let el=rowEls[p.id];
+         shown.forEach((p,i)=>{seen.add(String(p.id));let el=rowEls[p.id];
           if(!el){el=document.createElement('div');el.className='row';el.style.top=(i*ROW)+'px';el.style.opacity='0';rows.appendChild(el);rowEls[p.id]=el;requestAnimationFrame(()=>el.style.opacity='1')}
           el.style.top=(i*ROW)+'px';el.style.setProperty('--accent',colorOf(p,i));el.classList.toggle('hot',p.place===1);
           let val='',gold=false;
@@ -467,7 +467,7 @@ public static class RobloxRaceLayerEndpoints
           el.innerHTML=`<div class="icon">${look[0]}</div><div><div class="bh it" style="color:${look[2]}">${look[1]}</div><div class="bl">${look[3](f)}</div></div>`;
           fx.prepend(el);banners.set(f.id,el)}
          const tz=racing()?pilotsByPlace().filter(p=>p.turbo).slice(0,3):[],box=document.getElementById('turbos'),seenT=new Set();
-         tz.forEach((p,i)=>{seenT.add(p.id);let el=turboEls[p.id];
+         tz.forEach((p,i)=>{seenT.add(String(p.id));let el=turboEls[p.id];
           if(!el){el=document.createElement('div');el.className='turbo slab';el.style.setProperty('--accent','#ff8a1f');
            el.innerHTML=`${avatar(p,'',colorOf(p,i))}<div class="tb"><div class="tt"><span class="it tn">${esc(p.name)}</span><span class="tag">🔥 Turbo</span><span class="it ts"></span></div><div class="bar"><i></i></div></div>`;
            box.appendChild(el);turboEls[p.id]=el}
@@ -501,7 +501,7 @@ public static class RobloxRaceLayerEndpoints
          if(svgReady&&data.track!==builtTrack&&JSON.stringify(data.track)!==JSON.stringify(builtTrack)){svgReady=false;for(const k in dots)delete dots[k]}
          if(!svgReady&&!setupMap())return;
          const cars=document.getElementById('cars'),seen=new Set();
-         pilotsByPlace().reverse().forEach(p=>{seen.add(p.id);let g=dots[p.id];const color=colorOf(p,p.place-1);
+         pilotsByPlace().reverse().forEach(p=>{seen.add(String(p.id));let g=dots[p.id];const color=colorOf(p,p.place-1);
           if(!g){g=document.createElementNS('http://www.w3.org/2000/svg','g');
            g.innerHTML=(p.photo?`<image href="${esc(p.photo)}" x="-34" y="-34" width="68" height="68" clip-path="url(#c)"/>`:`<circle class="bg" r="34"/><text y="12" text-anchor="middle" font-size="36" font-weight="800" fill="#fff" font-family="Segoe UI">${initial(p.name)}</text>`)+
             '<circle class="ring" r="34" fill="none" stroke-width="7"/><g transform="translate(30 28)"><rect class="bx" x="-16" y="-14" width="32" height="27" rx="8" stroke="#fff" stroke-width="2.5"/><text class="pn" text-anchor="middle" y="8" font-size="20" font-weight="900" font-family="Segoe UI"></text></g>';
