@@ -425,7 +425,7 @@ public sealed class TtsPlaybackService : IAsyncDisposable
     private string Format(string template, NormalizedLiveEvent liveEvent, int quantity, TtsSettings settings)
     {
         string user = settings.ReadUserName && !string.IsNullOrWhiteSpace(liveEvent.DisplayName) ? liveEvent.DisplayName! : "Un espectador";
-        string gift = _giftNames.GetValueOrDefault(liveEvent.TriggerKey);
+        string gift = liveEvent.TriggerKey is null ? string.Empty : _giftNames.GetValueOrDefault(liveEvent.TriggerKey) ?? string.Empty;
         if (string.IsNullOrWhiteSpace(gift)) gift = string.IsNullOrWhiteSpace(liveEvent.TriggerKey) ? "un regalo" : liveEvent.TriggerKey!;
         string message = liveEvent.Message ?? string.Empty;
         if (settings.IgnoreUrls) message = UrlPattern.Replace(message, " ");
