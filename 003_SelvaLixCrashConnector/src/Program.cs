@@ -36,6 +36,7 @@ builder.Services.AddSingleton<CrashHealthService>();
 builder.Services.AddHostedService<CrashMapWatcher>();
 
 var app = builder.Build();
+var eventGate = new SemaphoreSlim(1, 1);
 
 app.MapGet("/health", async (CrashHealthService health, CancellationToken cancellationToken) =>
     Results.Ok(await health.GetHealthAsync(cancellationToken)));
@@ -46,16 +47,24 @@ app.MapPost("/event", async (
     CrashRequestDeduplicator deduplicator,
     CancellationToken cancellationToken) =>
 {
-    if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var replay))
-        return ToResult(replay);
+    await eventGate.WaitAsync(cancellationToken);
+    try
+    {
+        if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var replay))
+            return ToResult(replay);
 
-    var response = await executor.ExecuteAsync(request, cancellationToken);
-    // Only final outcomes are stored for replay. A transient one such as timeout is returned but
-    // not stored, so resending the same request id runs the action again.
-    if (!IsTransient(response.Status))
-        deduplicator.Store(response);
+        var response = await executor.ExecuteAsync(request, cancellationToken);
+        // Only final outcomes are stored for replay. A transient one such as timeout is returned but
+        // not stored, so resending the same request id runs the action again.
+        if (!IsTransient(response.Status))
+            deduplicator.Store(response);
 
-    return ToResult(response);
+        return ToResult(response);
+    }
+    finally
+    {
+        eventGate.Release();
+    }
 });
 
 Console.WriteLine($"[Crash] Conector {CrashHealthService.ConnectorVersion} iniciado en 127.0.0.1:{port}.");
