@@ -79,6 +79,7 @@ public sealed class StrikersClockFreezeService : IDisposable
             using var timer = new PeriodicTimer(PollInterval);
             while (await timer.WaitForNextTickAsync(_shutdown.Token))
             {
+                DateTimeOffset expired;
                 lock (_sync)
                 {
                     if (!_frozen)
@@ -90,11 +91,13 @@ public sealed class StrikersClockFreezeService : IDisposable
                     {
                         continue;
                     }
+
+                    expired = _deadline;
                 }
 
                 // Called outside the lock so the process attach, read and write never run while
                 // the lock is held.
-                Restore();
+                Restore(expired);
             }
         }
         catch (OperationCanceledException)
@@ -102,14 +105,16 @@ public sealed class StrikersClockFreezeService : IDisposable
         }
     }
 
-    public void Restore()
+    public void Restore() => Restore(null);
+
+    private void Restore(DateTimeOffset? expiredDeadline)
     {
         float restoreTo;
         lock (_sync)
         {
             // Only one caller gets past this check per hold, because the state is cleared under
             // the same lock.
-            if (!_frozen)
+            if (!_frozen || (expiredDeadline.HasValue && _deadline != expiredDeadline.Value))
             {
                 return;
             }
