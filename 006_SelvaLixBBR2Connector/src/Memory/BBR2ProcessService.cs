@@ -84,7 +84,7 @@ public sealed class BBR2ProcessService(BBR2MemoryProfileLoader profiles) : IDisp
             // disposed, including extra copies with the same name.
             foreach (var candidate in Process.GetProcessesByName(processName))
             {
-                if (process is null && !candidate.HasExited) process = candidate;
+                if (process is null && IsRunning(candidate)) process = candidate;
                 else candidate.Dispose();
             }
             if (process is not null) break;
@@ -151,6 +151,15 @@ public sealed class BBR2ProcessService(BBR2MemoryProfileLoader profiles) : IDisp
     /// </summary>
     public void Reset() { _context?.Dispose(); _context = null; }
     public void Dispose() => Reset();
+
+    // A process whose exit status cannot be read is treated as running, so the later access check
+    // reports process_access_failed for it.
+    private static bool IsRunning(Process candidate)
+    {
+        try { return !candidate.HasExited; }
+        catch (Win32Exception) { return true; }
+        catch (InvalidOperationException) { return false; }
+    }
 
     private static BBR2AttachResult FailAndDispose(Process process, string status, string message, int processId)
     { process.Dispose(); return new BBR2AttachResult(false, status, message, DetectedProcessId: processId); }
