@@ -23,6 +23,14 @@ public sealed class CrashConnectorProcessService : IDisposable
         string connectorBaseUrl,
         CancellationToken cancellationToken = default)
     {
+        // The port is taken from the validated loopback URL, so the started process listens
+        // where the health checks will look.
+        if (!GameConnectorClientFactory.TryValidateLoopbackUrl(
+                connectorBaseUrl, out var validatedUri, out var validationError))
+        {
+            return new ConnectorHealth(false, null, null, null, validationError!);
+        }
+
         using (var currentClient = new CrashGameClient(connectorBaseUrl))
         {
             var currentHealth = await currentClient
@@ -56,14 +64,6 @@ public sealed class CrashConnectorProcessService : IDisposable
                 return new ConnectorHealth(
                     false, null, null, null,
                     "No se encontró CrashConnector.exe. Compila la solución y vuelve a intentarlo.");
-            }
-
-            // The port is taken from the validated loopback URL, so the started process listens
-            // where the health checks will look.
-            if (!GameConnectorClientFactory.TryValidateLoopbackUrl(
-                    connectorBaseUrl, out var validatedUri, out var validationError))
-            {
-                return new ConnectorHealth(false, null, null, null, validationError!);
             }
 
             try

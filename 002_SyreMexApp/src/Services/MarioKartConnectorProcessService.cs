@@ -23,6 +23,9 @@ public sealed class MarioKartConnectorProcessService : IDisposable
         string connectorBaseUrl,
         CancellationToken cancellationToken = default)
     {
+        if (!GameConnectorClientFactory.TryValidateLoopbackUrl(connectorBaseUrl, out var parsedUrl, out var urlError))
+            return new ConnectorHealth(false, null, null, null, urlError);
+
         using (var currentClient = new MarioKartGameClient(connectorBaseUrl))
         {
             var health = await currentClient.CheckHealthAsync(cancellationToken);
@@ -44,9 +47,6 @@ public sealed class MarioKartConnectorProcessService : IDisposable
             if (executable is null || !File.Exists(executable))
                 return new ConnectorHealth(false, null, null, null,
                     "Instala el conector de Mario Kart desde Configurar juego antes de activarlo.");
-
-            if (!GameConnectorClientFactory.TryValidateLoopbackUrl(connectorBaseUrl, out var parsedUrl, out var urlError))
-                return new ConnectorHealth(false, null, null, null, urlError);
 
             try
             {
