@@ -42,6 +42,7 @@ builder.Services.AddSingleton<StrikersRequestDeduplicator>();
 builder.Services.AddSingleton<StrikersHealthService>();
 
 var app = builder.Build();
+var eventGate = new SemaphoreSlim(1, 1);
 
 app.MapGet("/health", (StrikersHealthService health) => Results.Ok(health.GetHealth()));
 app.MapGet("/state", (StrikersHealthService health) => Results.Ok(health.GetState()));
@@ -73,22 +74,31 @@ app.MapPost("/event", async (
     StrikersRequestDeduplicator deduplicator,
     CancellationToken cancellationToken) =>
 {
-    // A missing RequestId is looked up as the empty string. On a hit, the stored response is
-    // replayed through the same status mapping, so a repeated request is not executed again.
-    if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var cached))
+    await eventGate.WaitAsync(cancellationToken);
+    try
     {
-        return ToHttpResult(cached);
-    }
+        // A missing RequestId is looked up as the empty string. On a hit, the stored response is
+        // replayed through the same status mapping, so a repeated request is not executed again.
+        if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var cached))
+        {
+            return ToHttpResult(cached);
+        }
 
-    var response = await executor.ExecuteAsync(request, cancellationToken);
-    // Retryable outcomes stay out of the cache. For example, an event that fails with not_in_match
-    // and is resent with the same id after the match starts executes instead of replaying the
-    // failure. Any other status, including no_effect and invalid_parameter, is stored.
-    if (!IsRetryableInfrastructureStatus(response.Status))
-    {
-        deduplicator.Store(response);
+        var response = await executor.ExecuteAsync(request, cancellationToken);
+        // Retryable outcomes stay out of the cache. For example, an event that fails with
+        // not_in_match and is resent with the same id after the match starts executes instead of
+        // replaying the failure. Any other status, including no_effect and invalid_parameter, is
+        // stored.
+        if (!IsRetryableInfrastructureStatus(response.Status))
+        {
+            deduplicator.Store(response);
+        }
+        return ToHttpResult(response);
     }
-    return ToHttpResult(response);
+    finally
+    {
+        eventGate.Release();
+    }
 });
 
 // This runs when the host begins shutting down. If no process can be attached, the item changes

@@ -45,6 +45,7 @@ builder.Services.AddSingleton<BBR2RequestDeduplicator>();
 builder.Services.AddSingleton<BBR2HealthService>();
 builder.Services.AddSingleton<BBR2DiagnosticService>();
 var app = builder.Build();
+var eventGate = new SemaphoreSlim(1, 1);
 app.MapGet("/health", (BBR2HealthService health) => Results.Ok(health.GetHealth()));
 app.MapGet("/diagnostics/process", (BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.ProcessInfo()));
 app.MapGet("/diagnostics/modules", (BBR2DiagnosticService diagnostics) => Results.Ok(diagnostics.Modules()));
@@ -67,20 +68,28 @@ app.MapPost("/event", async (
     BBR2RequestDeduplicator deduplicator,
     CancellationToken cancellationToken) =>
 {
-    if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var previous))
+    await eventGate.WaitAsync(cancellationToken);
+    try
     {
-        return BuildEventResult(previous);
-    }
+        if (deduplicator.TryGet(request.RequestId ?? string.Empty, out var previous))
+        {
+            return BuildEventResult(previous);
+        }
 
-    var response = await executor.ExecuteAsync(request, cancellationToken);
-    // These statuses are not cached, so a resend with the same request id runs the action again
-    // instead of replaying the failure.
-    if (!IsTransientFailure(response.Status))
+        var response = await executor.ExecuteAsync(request, cancellationToken);
+        // These statuses are not cached, so a resend with the same request id runs the action
+        // again instead of replaying the failure.
+        if (!IsTransientFailure(response.Status))
+        {
+            deduplicator.Store(response);
+        }
+
+        return BuildEventResult(response);
+    }
+    finally
     {
-        deduplicator.Store(response);
+        eventGate.Release();
     }
-
-    return BuildEventResult(response);
 });
 
 // Any status not listed, including "action_not_supported", ends up as 422.
