@@ -54,6 +54,12 @@ public sealed class CrashConnectorTests
         var replay = await EventAsync(baseUrl, "grant-1", "crash_life_grant");
         Assert.Equal(first.Body.ToString(), replay.Body.ToString());
         Assert.Equal(5, (await HealthAsync(baseUrl)).GetProperty("lives").GetInt32());
+
+        // A request and its resend that both arrive while a pad press still runs also run once.
+        var pad = EventAsync(baseUrl, "pad-1", "crash_pad_left");
+        await Task.Delay(300);
+        await Task.WhenAll(pad, EventAsync(baseUrl, "grant-2", "crash_life_grant"), EventAsync(baseUrl, "grant-2", "crash_life_grant"));
+        Assert.Equal(6, (await HealthAsync(baseUrl)).GetProperty("lives").GetInt32());
     }
 
     [Fact]

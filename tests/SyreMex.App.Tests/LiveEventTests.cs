@@ -52,6 +52,12 @@ public class LiveEventTests
         Assert.Equal([LiveConnectionState.NotLinked], states);
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.PostAsync("kick/events", new StringContent("{}"))).StatusCode);
 
+        // A link check that fails while connecting leaves the bridge Faulted, not Connecting.
+        using var tokenless = new KickLinkClient("http://localhost/", _ => Task.FromResult(""), () => "device");
+        await using var failing = new KickEventBridge(server, () => tokenless);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => failing.ConnectAsync("streamer", default));
+        Assert.Equal(LiveConnectionState.Faulted, failing.State);
+
         // Once linked, the bridge hands the server the relay secret that the link returned.
         var lines = new List<string>();
         server.KickEventReceived += (_, line) => lines.Add(line);

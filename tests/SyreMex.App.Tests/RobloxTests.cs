@@ -87,6 +87,7 @@ public class RobloxTests
         // Fist and giant values of 0 or below take the defaults instead; positive ones are capped.
         Assert.Equal((3, 60, 100, 1000), (rules.FistDamage, rules.GiantSeconds, rules.GiantDamage, rules.GiantLife));
         Assert.Equal(5000, (rules with { StartHealth = 9999 }).Normalized().StartHealth);
+        Assert.Equal(RobloxBattleRules.MaximumDamage, (rules with { GiantDamage = 500 }).Normalized().GiantDamage);
 
         // Each value lands under the key the game reads.
         var payload = JsonSerializer.SerializeToElement(new RobloxBattleRules(1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15).Payload());
@@ -102,6 +103,18 @@ public class RobloxTests
             payload.GetProperty("giant").GetProperty("time"), payload.GetProperty("giant").GetProperty("damage"),
             payload.GetProperty("giant").GetProperty("life"),
         }.Select(value => value.GetInt32()));
+    }
+
+    [Fact]
+    public void AKnockedOutViewerStaysOutOnAPriorityJoin()
+    {
+        var roster = new RobloxParkRoster();
+        var now = DateTimeOffset.UnixEpoch;
+        roster.Join("ana", 1, "Ana", now);
+        roster.KnockOut(1);
+
+        Assert.Equal(RobloxJoinStatus.KnockedOut, roster.Prioritize("ana", 1, "Ana", now).Status);
+        Assert.Equal((0, 1), (roster.InsideCount, roster.KnockedOutCount));
     }
 
     [Fact]
