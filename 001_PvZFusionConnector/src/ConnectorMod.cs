@@ -97,9 +97,9 @@ namespace PvZFusionConnector
             // bound to F8, F9 and F12 in that order.
             _exclusiveArmPoller = new ExclusiveArmPoller(new[]
             {
-                new ArmPollTarget(() => _executionGate.Mode != default(ExecutionMode), () => _armController!.PollOnMainThread()),
-                new ArmPollTarget(() => _executionGate.Mode != default(ExecutionMode), () => _plantArmController!.PollOnMainThread()),
-                new ArmPollTarget(() => _executionGate.Mode != default(ExecutionMode), () => _zombieArmController!.PollOnMainThread())
+                new ArmPollTarget(() => _executionGate.Mode != ExecutionMode.ValidatedOnly, () => _armController!.PollOnMainThread()),
+                new ArmPollTarget(() => _executionGate.Mode != ExecutionMode.ValidatedOnly, () => _plantArmController!.PollOnMainThread()),
+                new ArmPollTarget(() => _executionGate.Mode != ExecutionMode.ValidatedOnly, () => _zombieArmController!.PollOnMainThread())
             });
 
             // The server is handed the readiness snapshot, the CurrentMode and CurrentLevelType

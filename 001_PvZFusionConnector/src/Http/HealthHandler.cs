@@ -34,7 +34,7 @@ public static class HealthHandler
         var runtimeMode = mode?.Invoke() ?? "validated_only";
         var runtimeLevelType = levelType?.Invoke() ?? "unknown";
         var registryCount = attemptRegistryCount?.Invoke() ?? 0;
-        var registryCapacity = attemptRegistryCapacity?.Invoke() ?? 4096;
+        var registryCapacity = attemptRegistryCapacity?.Invoke() ?? AttemptRegistry.DefaultCapacity;
 
         return new HandlerResult(statusCode,
             new HealthResponse(ok, service, version, gameReady, sceneReady, runtimeMode, runtimeLevelType, registryCount, registryCapacity));

@@ -130,7 +130,7 @@ public sealed class LocalHttpServer : IDisposable {
                 result = await HandleEventAsync(context.Request, cancellationToken, true).ConfigureAwait(false);
             } else if (context.Request.HttpMethod == "PUT" &&
                        path is "/arm/plant" or "/arm/sunflower" or "/arm/zombie" or "/arm/mower") {
-                result = await HandleSunflowerArmAsync(context.Request, cancellationToken).ConfigureAwait(false);
+                result = await HandleArmAsync(context.Request, cancellationToken).ConfigureAwait(false);
             } else if (context.Request.HttpMethod == "DELETE" &&
                        path is "/arm/plant" or "/arm/sunflower" or "/arm/zombie" or "/arm/mower") {
                 // Disarm reads no body, and it behaves the same whichever arm path was used.
@@ -206,7 +206,7 @@ public sealed class LocalHttpServer : IDisposable {
             .ConfigureAwait(false);
     }
 
-    private async Task<HandlerResult> HandleSunflowerArmAsync(HttpListenerRequest request, CancellationToken cancellationToken) {
+    private async Task<HandlerResult> HandleArmAsync(HttpListenerRequest request, CancellationToken cancellationToken) {
         if (!RequestPolicy.IsJsonContentType(request.ContentType)) {
             return new HandlerResult(415, new ErrorResponse(
                 false, false, "unsupported_media_type", false, "delivery_not_attempted"));

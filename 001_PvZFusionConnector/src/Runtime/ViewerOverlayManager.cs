@@ -322,7 +322,7 @@ public sealed class ViewerOverlayManager : IDisposable
         try
         {
             using var stream = new MemoryStream(bytes, false);
-            // Avoid Unity Image.LoadImage and contain decompression bombs: read the header
+            // Avoid Unity ImageConversion.LoadImage and contain decompression bombs: read the header
             // dimensions before any pixel buffer is allocated.
             var info = SixLabors.ImageSharp.Image.Identify(stream);
             // Each side must be between 1 and 2048 pixels; for example 4096×100 is rejected before

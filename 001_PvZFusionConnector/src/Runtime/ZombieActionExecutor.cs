@@ -74,7 +74,7 @@ public sealed class ZombieActionExecutor
         catch { return Complete(Rejected("delivery_rejected", actionKey)); }
         // The counter is taken before the increment, so success needs exactly one increment; a
         // concurrent spawn in between turns the result into action_unknown.
-        var countBefore = ExternalCalls;
+        var callsBefore = ExternalCalls;
         Interlocked.Increment(ref _externalCalls);
         IZombieObject? zombie;
         try { zombie = api.SetZombie(row.Value, zombieType, SpawnX, false); }
@@ -87,7 +87,7 @@ public sealed class ZombieActionExecutor
             // Explicit types need only a finite X, while the basic zombie must land between
             // GridMaxX - 1 and 10.9.
             var positionCompatible = actionKey != "pvz_spawn_basic_zombie" ? finite : spawnedInsideBoard;
-            var success = zombie is not null && zombie.ZombieType == zombieType && zombie.Row == row.Value && zombie.IsActive && !zombie.IsMindControlled && positionCompatible && ExternalCalls == countBefore + 1;
+            var success = zombie is not null && zombie.ZombieType == zombieType && zombie.Row == row.Value && zombie.IsActive && !zombie.IsMindControlled && positionCompatible && ExternalCalls == callsBefore + 1;
             return Complete(new ActionExecutionResult(success ? "executed" : "action_unknown", success, null, null, actionKey, null, row.Value, null, null, ExternalCalls, before, zombiesAfter, zombie?.X, zombie?.IsActive, zombie?.IsMindControlled, zombie?.TrackingTransform, null, null, null, null));
         }
         catch { return Complete(Unknown(actionKey, row.Value, before)); }
