@@ -101,7 +101,7 @@ public partial class AppUpdateWindow : Window
             }
             if (parcial == null)
             {
-                // S052: no se puede quedar en silencio cuando la descarga automática
+                // No se puede quedar en silencio cuando la descarga automática
                 // se atora. Una cosa es no encontrar actualización y otra que no se
                 // descargue; al segundo caso hay que decirle al público de frente.
                 window.CloseIfOpen();
