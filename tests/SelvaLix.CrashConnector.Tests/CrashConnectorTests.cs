@@ -89,8 +89,8 @@ public sealed class CrashConnectorTests
         Assert.Equal(HttpStatusCode.Conflict, (await EventAsync(baseUrl, "mask-1", "crash_mask_shield")).Code);
         Assert.Equal((HttpStatusCode)422, (await EventAsync(baseUrl, "unknown-1", "crash_fly")).Code);
 
-        var steal = await EventAsync(baseUrl, "reset-lives", "crash_lives_reset");
-        Assert.Equal("executed", steal.Body.GetProperty("status").GetString());
+        var reset = await EventAsync(baseUrl, "reset-lives", "crash_lives_reset");
+        Assert.Equal("executed", reset.Body.GetProperty("status").GetString());
         var none = await EventAsync(baseUrl, "steal-at-zero", "crash_life_steal");
         Assert.Equal((HttpStatusCode)422, none.Code);
         Assert.Equal("no_effect", none.Body.GetProperty("status").GetString());

@@ -46,12 +46,12 @@ public sealed class CrashActionExecutor
         }
 
         // Reinicio duro: entra por su propia vía, sin pasar por el semáforo compartido.
-        if (string.Equals(request.ActionKey, "crash_console_reset", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(request.ActionKey, CrashActionCatalog.ConsoleResetKey, StringComparison.OrdinalIgnoreCase))
         {
             return await ResetConsoleAsync(request, cancellationToken);
         }
         // La vuelta al inicio del mapa también tiene su propia vía.
-        if (string.Equals(request.ActionKey, "crash_map_restart", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(request.ActionKey, CrashActionCatalog.MapRestartKey, StringComparison.OrdinalIgnoreCase))
         {
             return await RestartMapAsync(request, cancellationToken);
         }

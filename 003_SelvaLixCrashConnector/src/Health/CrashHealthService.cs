@@ -35,7 +35,7 @@ public sealed class CrashHealthService
         // answered, either with a non-success status or with a body lacking ok. Any other error,
         // such as timeout, counts as unreachable and becomes the reported state itself.
         var emulatorReachable = state.Ok || state.Error is "bootstrap_missing" or "emulator_error" or "invalid_reply";
-        var redux = state.Ok;
+        var bootstrapLoaded = state.Ok;
         var gameLoaded = state.Ok && state.Flag("loaded");
         // A reply without in_level is treated as being in a level, and one with it passes only on
         // 1. So ok=1;loaded=1 gives game_ready, and ok=1;loaded=1;in_level=0 gives not_in_level.
@@ -44,7 +44,7 @@ public sealed class CrashHealthService
 
         var emulatorState = !emulatorReachable
             ? state.Error ?? "emulator_unreachable"
-            : !redux ? CrashActionExecutor.StatusFor(state.Error) : !gameLoaded ? "game_not_loaded" : !inLevel ? "not_in_level" : "game_ready";
+            : !bootstrapLoaded ? CrashActionExecutor.StatusFor(state.Error) : !gameLoaded ? "game_not_loaded" : !inLevel ? "not_in_level" : "game_ready";
 
         var message = emulatorState switch
         {
@@ -63,7 +63,7 @@ public sealed class CrashHealthService
             ConnectorVersion,
             _emulator.BaseUrl,
             emulatorReachable,
-            redux,
+            bootstrapLoaded,
             gameReady,
             GameRegion,
             gameReady ? state.Number("lives") : null,
