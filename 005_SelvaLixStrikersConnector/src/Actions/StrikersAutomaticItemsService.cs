@@ -98,7 +98,7 @@ public sealed class StrikersAutomaticItemsService
         // Does nothing when no original is known, the read fails or the handouts are already on;
         // the result of the write is not checked.
         if (original == 0) return;
-        if (!TryRead(memory, out bool inGame) || inGame) return;
+        if (!TryRead(memory, out bool automaticItemsOn) || automaticItemsOn) return;
 
         memory.TryWriteInt32(0x80065CF4u, original);
     }

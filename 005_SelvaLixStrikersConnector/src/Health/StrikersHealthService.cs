@@ -61,15 +61,15 @@ public sealed class StrikersHealthService
         // message then shows 0 for that side; for example, index 5 yields a score of 0.
         var streamer = snapshot.Team(_options.StreamerTeamIndex);
         var rival = snapshot.Team(_options.RivalTeamIndex);
-        var describes = $"{StrikersNames.Describe(snapshot.State)} · " +
-                        $"marcador {streamer?.Score ?? 0}–{rival?.Score ?? 0}.";
+        var matchSummary = $"{StrikersNames.Describe(snapshot.State)} · " +
+                           $"marcador {streamer?.Score ?? 0}–{rival?.Score ?? 0}.";
 
-        // GoalScored or GameOver yield waiting_for_match but still get the score message, because
+        // PostGoal or EndGame yield waiting_for_match but still get the score message, because
         // MatchExists covers more states than MatchInProgress.
         return Build(dolphinAttached, gameLoaded, attachment.GameId, snapshot,
             snapshot.MatchInProgress ? "match_in_progress" : "waiting_for_match",
             snapshot.MatchExists
-                ? describes
+                ? matchSummary
                 : $"Sin partido ({StrikersNames.Describe(snapshot.State)}).",
             automaticItems);
     }

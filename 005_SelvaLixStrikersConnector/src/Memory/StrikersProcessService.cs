@@ -158,12 +158,12 @@ public sealed class StrikersProcessService : IDisposable
         for (var index = 0; index < scanned; index++)
         {
             var offset = (uint)index * 4u;
-            if (!memory.TryReadInt32(manager + 8u + offset, out var widgetIa))
+            if (!memory.TryReadInt32(manager + 8u + offset, out var widgetId))
                 continue;
             // The id table starts at +8 and the pointer table at +136, and both use the same
             // offset. Index 3 gives offset 12, so the id is at manager+20 and the pointer at
             // manager+148.
-            if (widgetIa == 67)
+            if (widgetId == 67)
                 return memory.TryReadPointer(manager + 136u + offset, out hud);
         }
 
