@@ -56,7 +56,7 @@ public sealed class BBR2NaturalPowerUpService
             !LooksLikeUserPointer(manager) ||
             !TryLookupPowerUp(context.Memory, manager, action.InternalPowerUpName, out var powerUp))
             return Reject(request, "address_not_resolved", "No se encontró la definición interna de " + action.InternalPowerUpName + ".");
-        if (!TryReadUInt64(context.Memory, controller + (nint)SlotSOffset, out var current))
+        if (!TryReadUInt64(context.Memory, controller + (nint)SlotOffset, out var current))
             return Reject(request, "memory_not_ready", "No se pudo leer la ranura del jugador.");
         if (current != 0) return Reject(request, "slot_occupied", "La ranura del jugador ya tiene un power-up.");
         return TryFillSlot(context, new Rival(entity, controller, 0), powerUp)
@@ -67,7 +67,7 @@ public sealed class BBR2NaturalPowerUpService
     public BBR2EventResponse ClearPowerUpSlot(BBR2ProcessContext context, BBR2EventRequest request)
     {
         if (!TryGetPlayer(context, out _, out var controller, out var reason)) return Reject(request, "player_not_found", reason);
-        var slot = controller + (nint)SlotSOffset;
+        var slot = controller + (nint)SlotOffset;
         if (!context.Memory.TryReadBytes(slot, SlotDataSize, out var original))
             return Reject(request, "memory_not_ready", "No se pudo leer la ranura del jugador.");
         var cleared = original.ToArray();

@@ -24,7 +24,7 @@ public sealed class BBR2RivalEffectService
     private const long RacePositionOffset = 1888;
     internal const long LoserHelperVtableRva = 0xA75D48;
     internal const long ManagerGlobalRva = 0xD6A948;
-    internal const long SlotSOffset = 16;
+    internal const long SlotOffset = 16;
     internal const int SlotDataSize = 36;
     /// <summary>
     /// Caps how many candidate records either scan collects, so a region full of matching values
@@ -111,13 +111,13 @@ public sealed class BBR2RivalEffectService
         var rivals = new List<Rival>();
         foreach (IntPtr entry in candidates)
         {
-            // The candidate's second 8-byte field is read as the controller pointer; a candidate
+            // The candidate's second 8-byte field is read as the entity pointer; a candidate
             // equal to the player's controller address is skipped.
-            if (entry == playerController || !TryReadUInt64(context.Memory, entry + 8, out ulong rawController) ||
-                !LooksLikeUserPointer(rawController)) continue;
+            if (entry == playerController || !TryReadUInt64(context.Memory, entry + 8, out ulong rawEntity) ||
+                !LooksLikeUserPointer(rawEntity)) continue;
 
-            IntPtr controller = (IntPtr)rawController;
-            if (!context.Memory.TryReadBytes(controller + (nint)MarkerOffset, 16, out byte[] marker)) continue;
+            IntPtr entity = (IntPtr)rawEntity;
+            if (!context.Memory.TryReadBytes(entity + (nint)MarkerOffset, 16, out byte[] marker)) continue;
             // If no zero byte appears in the 16 bytes, IndexOf returns -1 and the candidate is
             // dropped.
             int terminator = Array.IndexOf(marker, (byte)0);
@@ -129,30 +129,30 @@ public sealed class BBR2RivalEffectService
             // with no controller referring to it is ignored.
             if (!name.StartsWith(MarkerPrefix, StringComparison.Ordinal) ||
                 string.Equals(name, PlayerMarker, StringComparison.Ordinal) ||
-                !TryReadUInt64(context.Memory, controller + (nint)ControllerOffset, out ulong owner) ||
+                !TryReadUInt64(context.Memory, entity + (nint)ControllerOffset, out ulong owner) ||
                 (nint)owner != entry ||
-                !context.Memory.TryReadNumber(controller + (nint)RacePositionOffset, "int32", out double position))
+                !context.Memory.TryReadNumber(entity + (nint)RacePositionOffset, "int32", out double position))
                 continue;
-            rivals.Add(new Rival(controller, entry, (int)position));
+            rivals.Add(new Rival(entity, entry, (int)position));
         }
 
         return [.. rivals.OrderBy(rival => rival.Position)];
     }
     internal static bool TryFillSlot(BBR2ProcessContext context, Rival rival, ulong powerUp)
     {
-        IntPtr slot = rival.Controller + (nint)SlotSOffset;
+        IntPtr slot = rival.Controller + (nint)SlotOffset;
         // The slot's current 36 bytes are kept so a failed or mismatched write can be rolled back.
         if (!context.Memory.TryReadBytes(slot, SlotDataSize, out byte[] original)) return false;
 
         if (!TryReadUInt64(context.Memory, rival.Entity + (nint)VehicleDefinitionOffset, out ulong definition) ||
-            !TryReadSingle(context.Memory, (IntPtr)definition + (nint)DurationMultiplierOffset, out float localDuration) ||
+            !TryReadSingle(context.Memory, (IntPtr)definition + (nint)DurationMultiplierOffset, out float durationMultiplier) ||
             !TryReadSingle(context.Memory, (IntPtr)powerUp + 144, out float powerUpDuration)) return false;
         // Duration is the power-up's base value times the vehicle multiplier: a base of 10 with a
         // multiplier of 1.5 gives 15.
-        float duration = powerUpDuration * localDuration;
+        float duration = powerUpDuration * durationMultiplier;
         // NaN, infinity or values outside these bounds (multiplier 0.05 to 20, base above 0 up to
         // 300, product above 0 up to 600) leave the slot untouched.
-        if (!float.IsFinite(localDuration) || localDuration < 0.05f || localDuration > 20f ||
+        if (!float.IsFinite(durationMultiplier) || durationMultiplier < 0.05f || durationMultiplier > 20f ||
             !float.IsFinite(powerUpDuration) || powerUpDuration <= 0f || powerUpDuration > 300f ||
             !float.IsFinite(duration) || duration <= 0f || duration > 600f) return false;
         // Working on a copy means bytes 20 to 31 keep their current values and only the fields
@@ -179,21 +179,21 @@ public sealed class BBR2RivalEffectService
         ulong hash = Fnv1a64(BitConverter.GetBytes(nameHash));
         // The value at +0x58 must look like a pointer and ends the walk when a node equals it; a
         // mask above 0xFFFFF is refused.
-        if (!TryReadUInt64(memory, (nint)((ulong)manager + 0x58), out var bucketCount) ||
-            !TryReadUInt64(memory, (nint)((ulong)manager + 0x68), out var buckets) ||
-            !TryReadUInt64(memory, (nint)((ulong)manager + 0x80), out var currentMask) ||
-            !LooksLikeUserPointer(bucketCount) || !LooksLikeUserPointer(buckets) ||
+        if (!TryReadUInt64(memory, (nint)(manager + 0x58), out var sentinel) ||
+            !TryReadUInt64(memory, (nint)(manager + 0x68), out var buckets) ||
+            !TryReadUInt64(memory, (nint)(manager + 0x80), out var currentMask) ||
+            !LooksLikeUserPointer(sentinel) || !LooksLikeUserPointer(buckets) ||
             currentMask > 1048575) return false;
         // With a mask of 0xFF the index is the low 8 bits of the hash, and the bucket lies index ×
         // 16 bytes into the array.
-        ulong bucketCandidate = hash & currentMask;
-        nint bucket = (nint)((ulong)buckets + bucketCandidate * 16);
+        ulong bucketIndex = hash & currentMask;
+        nint bucket = (nint)(buckets + bucketIndex * 16);
         if (!TryReadUInt64(memory, bucket, out var head) || !TryReadUInt64(memory, bucket + 8, out var node)) return false;
         // At most 512 nodes are visited; a non-pointer node or the +0x58 sentinel also ends the
         // walk.
-        for (int steps = 0; steps < 512 && LooksLikeUserPointer(node) && node != bucketCount; steps++)
+        for (int steps = 0; steps < 512 && LooksLikeUserPointer(node) && node != sentinel; steps++)
         {
-            if (!TryReadUInt32(memory, (nint)(node + (ulong)SlotSOffset), out var hashCode)) return false;
+            if (!TryReadUInt32(memory, (nint)(node + (ulong)SlotOffset), out var hashCode)) return false;
             if (hashCode == nameHash)
                 return TryReadUInt64(memory, (nint)(node + 24), out powerUp) && LooksLikeUserPointer(powerUp);
             // The bucket's first field marks its last node, which is still compared before the
